@@ -1,0 +1,12 @@
+namespace ERPnexo
+{
+    /// <summary>
+    /// Older, shorter variant of the goods matching modes, distinct from ERozpoznajTowaryWg.
+    /// </summary>
+    public enum ERozpozaj_TowaryWg
+    {
+        Symbol,
+        Nazwa,
+        KodKreskowy,
+    }
+}
