@@ -300,7 +300,8 @@ namespace ERPnexo
                         KontrahentNazwa = rozrachunek.Podmiot.NazwaSkrocona,
                         KwotaBrutto = rozrachunek.KwotaPozostala,
                         Numer = rozrachunek.DokumentZrodlowy,
-                        TerminPlatnosci = rozrachunek.TerminPlatnosci().Value
+                        TerminPlatnosci = rozrachunek.TerminPlatnosci().Value,
+                        Waluta = rozrachunek.Dokument.Waluta.Symbol
                     };
 
                     // The primary e-mail contact is preferred, then any e-mail contact. With no
@@ -382,6 +383,7 @@ namespace ERPnexo
                         KwotaBrutto = rozrachunek.KwotaPozostala,
                         Numer = rozrachunek.DokumentZrodlowy,
                         TerminPlatnosci = rozrachunek.TerminPlatnosci().GetValueOrDefault(),
+                        Waluta = rozrachunek.Dokument.Waluta.Symbol,
                         Monit1 = listaBezWyslanychMonitow2.FirstOrDefault(x => x.Id == rozrachunek.Dokument.Id)?.PolaWlasneAdv2?.Get<DateTime?>(NazwaPolaAdvMonit1)
                     };
 

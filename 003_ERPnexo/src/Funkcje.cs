@@ -2,7 +2,7 @@ using Microsoft.VisualBasic;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static ERPnexo.KlasyResp;
+using ERPnexo.KlasyResp;
 using System.IO;
 
 namespace ERPnexo

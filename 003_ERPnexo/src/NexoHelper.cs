@@ -13,7 +13,7 @@ using InsERT.Moria.Asortymenty;
 using InsERT.Moria.Klienci;
 using InsERT.Moria.ModelOrganizacyjny;
 using InsERT.Moria.REST;
-using Rozrachunki;
+using InsERT.Moria.Rozrachunki;
 using InsERT.Moria.PolaWlasne2;
 using System.Linq.Expressions;
 using static ERPnexo.DokHelper;

@@ -19,6 +19,7 @@ namespace Dokumenty
         public string KontrahentNazwa { get; set; }
         public string KontrahentNip { get; set; }
         public string Email { get; set; }
+        public string Waluta { get; set; }
         // Data wysłania pierwszego przypomnienia
         public DateTime? Monit1 { get; set; }
     }

@@ -29,6 +29,17 @@ namespace Orders
             }
         }
     }
+    public class DaneFV
+    {
+        public string NIP { get; set; }
+        public string Nazwa { get; set; }
+        public string AdresPelny { get; set; }
+        public string Ulica { get; set; }
+        public string Miasto { get; set; }
+        public string Kod { get; set; }
+        public string Email { get; set; }
+        public string Telefon { get; set; }
+    }
     public class OrderModel
     {
         public int ID { get; set; }
