@@ -11,7 +11,7 @@ namespace modul_nexo.Serwis
     {
         readonly Action<string, ERodzajInfo> _akcja;
         public AkcjaLog(Action<string, ERodzajInfo> akcja) { _akcja = akcja; }
-        public void Loguj(string wiadomosc, ERodzajInfo rodzaj = ERodzajInfo.szczegol) { try { _akcja?.Invoke(wiadomosc, rodzaj); } catch { } }
+        public void Loguj(string wiadomosc, ERodzajInfo rodzaj = ERodzajInfo.Zwykly) { try { _akcja?.Invoke(wiadomosc, rodzaj); } catch { } }
     }
 
     /// <summary>
@@ -27,13 +27,13 @@ namespace modul_nexo.Serwis
         int _pominietych;
         public bool BylyBledy { get; private set; }
 
-        public void Loguj(string wiadomosc, ERodzajInfo rodzaj = ERodzajInfo.szczegol)
+        public void Loguj(string wiadomosc, ERodzajInfo rodzaj = ERodzajInfo.Zwykly)
         {
             lock (_lock)
             {
-                if (rodzaj == ERodzajInfo.blad) BylyBledy = true;
+                if (rodzaj == ERodzajInfo.Blad) BylyBledy = true;
                 if (_linie.Count >= MAKS_LINII) { _pominietych++; return; }
-                string etyk = rodzaj == ERodzajInfo.blad ? "BŁĄD: " : rodzaj == ERodzajInfo.ostrzeżenie ? "UWAGA: " : "";
+                string etyk = rodzaj == ERodzajInfo.Blad ? "BŁĄD: " : rodzaj == ERodzajInfo.Ostrzezenie ? "UWAGA: " : "";
                 _linie.Add($"[{DateTime.Now:HH:mm:ss}] {etyk}{wiadomosc}");
             }
         }
@@ -54,7 +54,7 @@ namespace modul_nexo.Serwis
     {
         readonly ILog[] _loggery;
         public ZlozonyLog(params ILog[] loggery) { _loggery = loggery ?? System.Array.Empty<ILog>(); }
-        public void Loguj(string wiadomosc, ERodzajInfo rodzaj = ERodzajInfo.szczegol)
+        public void Loguj(string wiadomosc, ERodzajInfo rodzaj = ERodzajInfo.Zwykly)
         {
             foreach (var l in _loggery) { try { l?.Loguj(wiadomosc, rodzaj); } catch { } }
         }

@@ -8,6 +8,6 @@ namespace modul_nexo.Serwis
         /// Default arguments are compiled into each caller, so changing rodzaj's default needs
         /// callers rebuilt.
         /// </summary>
-        void Loguj(string wiadomosc, ERodzajInfo rodzaj = ERodzajInfo.Informacja);
+        void Loguj(string wiadomosc, ERodzajInfo rodzaj = ERodzajInfo.Zwykly);
     }
 }

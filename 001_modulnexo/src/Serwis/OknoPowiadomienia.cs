@@ -28,12 +28,12 @@ namespace modul_nexo.Serwis
         public CichePowiadomienia(ILog log, bool domyslnaOdpowiedzPytania = true)
         { _log = log; _domyslnaOdpowiedzPytania = domyslnaOdpowiedzPytania; }
 
-        public void Informacja(string tresc, string tytul = "Informacja") => _log?.Loguj(tytul + ": " + tresc, ERPnexo.ERodzajInfo.szczegol);
-        public void Ostrzezenie(string tresc, string tytul = "Ostrzeżenie") => _log?.Loguj(tytul + ": " + tresc, ERPnexo.ERodzajInfo.ostrzeżenie);
-        public void Blad(string tresc, string tytul = "Błąd") => _log?.Loguj(tytul + ": " + tresc, ERPnexo.ERodzajInfo.blad);
+        public void Informacja(string tresc, string tytul = "Informacja") => _log?.Loguj(tytul + ": " + tresc, ERPnexo.ERodzajInfo.Zwykly);
+        public void Ostrzezenie(string tresc, string tytul = "Ostrzeżenie") => _log?.Loguj(tytul + ": " + tresc, ERPnexo.ERodzajInfo.Ostrzezenie);
+        public void Blad(string tresc, string tytul = "Błąd") => _log?.Loguj(tytul + ": " + tresc, ERPnexo.ERodzajInfo.Blad);
         public bool Pytanie(string tresc, string tytul = "Pytanie")
         {
-            _log?.Loguj(tytul + ": " + tresc + " → [auto: " + (_domyslnaOdpowiedzPytania ? "TAK" : "NIE") + "]", ERPnexo.ERodzajInfo.szczegol);
+            _log?.Loguj(tytul + ": " + tresc + " → [auto: " + (_domyslnaOdpowiedzPytania ? "TAK" : "NIE") + "]", ERPnexo.ERodzajInfo.Zwykly);
             return _domyslnaOdpowiedzPytania;
         }
     }

@@ -28,7 +28,7 @@ namespace modul_nexo.Serwis
         /// <summary>Log do konkretnego pliku.</summary>
         public static PlikLog DoPliku(string sciezkaPliku) => new PlikLog(sciezkaPliku);
 
-        public void Loguj(string wiadomosc, ERPnexo.ERodzajInfo rodzaj = ERPnexo.ERodzajInfo.szczegol)
+        public void Loguj(string wiadomosc, ERPnexo.ERodzajInfo rodzaj = ERPnexo.ERodzajInfo.Zwykly)
         {
             string linia = $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] [{Etykieta(rodzaj)}] {wiadomosc}";
             lock (_lock)
@@ -51,10 +51,10 @@ namespace modul_nexo.Serwis
         {
             switch (r)
             {
-                case ERPnexo.ERodzajInfo.blad: return "BŁĄD";
-                case ERPnexo.ERodzajInfo.ostrzeżenie: return "OSTRZ";
-                case ERPnexo.ERodzajInfo.sukces: return "OK";
-                case ERPnexo.ERodzajInfo.separator: return "----";
+                case ERPnexo.ERodzajInfo.Blad: return "BŁĄD";
+                case ERPnexo.ERodzajInfo.Ostrzezenie: return "OSTRZ";
+                case ERPnexo.ERodzajInfo.Sukces: return "OK";
+                case ERPnexo.ERodzajInfo.Naglowek: return "----";
                 default: return "INFO";
             }
         }

@@ -142,7 +142,7 @@ namespace modul_nexo.Serwis
 
                 // Szczegóły techniczne tylko do pliku logu; powiadomienie dostaje krótki opis.
                 if (ex is not BladKrytycznyWsadu || ex.InnerException != null)
-                    _plikLog.Loguj("Szczegóły techniczne: " + ex, ERodzajInfo.Bledy);
+                    _plikLog.Loguj("Szczegóły techniczne: " + ex, ERodzajInfo.Blad);
                 ZapiszPlikBleduKrytycznego(ex);
             }
             finally
@@ -185,7 +185,7 @@ namespace modul_nexo.Serwis
             Etap("wysyłka");
             if (dokumenty.Count == 0)
             {
-                _log.Loguj("Brak dokumentów spełniających kryteria — nie ma czego wysyłać.", ERodzajInfo.Naglowki);
+                _log.Loguj("Brak dokumentów spełniających kryteria — nie ma czego wysyłać.", ERodzajInfo.Naglowek);
                 // With nothing to send, the exit code comes from a fresh WynikWysylki.
                 return new WynikWysylki();
             }
@@ -210,7 +210,7 @@ namespace modul_nexo.Serwis
                 // The licence passed the gate earlier, but the state re-checked just before
                 // sending can still switch to demo. That case counts as critical because nothing
                 // was sent.
-                _log.Loguj("Nie wysłano nic — stan licencji sprawdzony tuż przed wysyłką wskazał tryb demo. " + UstawieniaGlobalne.OpisPowoduDemo(), ERodzajInfo.Bledy);
+                _log.Loguj("Nie wysłano nic — stan licencji sprawdzony tuż przed wysyłką wskazał tryb demo. " + UstawieniaGlobalne.OpisPowoduDemo(), ERodzajInfo.Blad);
                 return KOD_BLAD_KRYTYCZNY;
             }
             // Wysyłka przerwana przez watchdog SMTP.
@@ -232,7 +232,7 @@ namespace modul_nexo.Serwis
             _kodKoncowy = kod;
 
             _log.Loguj($"Zakończono tryb wsadowy: kod wyjścia {kod} ({OpisKodu(kod)}), czas {_czas.Elapsed.TotalSeconds:0.0} s.",
-                kod == KOD_OK ? ERodzajInfo.Naglowki : ERodzajInfo.Bledy);
+                kod == KOD_OK ? ERodzajInfo.Naglowek : ERodzajInfo.Blad);
 
             WyslijRaport(kod, bladKrytyczny, wynik);
             _blokada?.Dispose();
@@ -242,8 +242,8 @@ namespace modul_nexo.Serwis
         /// <summary>Nieobsłużony wyjątek wewnątrz trybu wsadowego — najpierw zapis do logu programu, potem kontrolowane zakończenie.</summary>
         public int ZakonczPoNieobsluzonymWyjatku(Exception ex)
         {
-            _plikLog.Loguj("Nieobsłużony wyjątek trybu wsadowego, szczegóły techniczne: " + ex, ERodzajInfo.Bledy);
-            _log.Loguj("Nieoczekiwany błąd: " + ex.Message, ERodzajInfo.Bledy);
+            _plikLog.Loguj("Nieobsłużony wyjątek trybu wsadowego, szczegóły techniczne: " + ex, ERodzajInfo.Blad);
+            _log.Loguj("Nieoczekiwany błąd: " + ex.Message, ERodzajInfo.Blad);
             try { UstawieniaGlobalne.NexoHelper?.ZakonczSfere(); } catch { /* zamykanie nie może przesłonić kodu awaryjnego */ }
             return Zakoncz(KOD_BLAD_KRYTYCZNY, ex, null);
         }
@@ -251,7 +251,7 @@ namespace modul_nexo.Serwis
         /// <summary>Błąd zadania w tle — zapisywany tylko do pliku logu, bez wpływu na wynik przebiegu.</summary>
         public void ZalogujBladZadaniaWTle(Exception ex)
         {
-            _plikLog.Loguj("Błąd zadania w tle (bez wpływu na wynik przebiegu): " + ex, ERodzajInfo.Ostrzezenia);
+            _plikLog.Loguj("Błąd zadania w tle (bez wpływu na wynik przebiegu): " + ex, ERodzajInfo.Ostrzezenie);
         }
 
         // ---------------------------------------------------------- parametry i akcje
@@ -291,7 +291,7 @@ namespace modul_nexo.Serwis
             }
             catch (Exception ex)
             {
-                _log.Loguj("Nie udało się założyć blokady przebiegu: " + ex.Message + ". Pracuję dalej; przed wysyłką program spróbuje założyć ją jeszcze raz.", ERodzajInfo.Ostrzezenia);
+                _log.Loguj("Nie udało się założyć blokady przebiegu: " + ex.Message + ". Pracuję dalej; przed wysyłką program spróbuje założyć ją jeszcze raz.", ERodzajInfo.Ostrzezenie);
                 return true;
             }
 
@@ -300,7 +300,7 @@ namespace modul_nexo.Serwis
             // This marks the run as skipped, which sets the report title and the banner.
             _pominietoJuzDziala = true;
             _log.Loguj($"Pominięto uruchomienie — akcja \"{_akcja}\" dla profilu \"{_nazwaProfilu}\" już trwa " +
-                "(żeby te same wiadomości nie poszły dwa razy). Jeśli to się powtarza, sprawdź, czy poprzedni przebieg nie zawiesił się i czy zadania w Harmonogramie nie nachodzą na siebie.", ERodzajInfo.Bledy);
+                "(żeby te same wiadomości nie poszły dwa razy). Jeśli to się powtarza, sprawdź, czy poprzedni przebieg nie zawiesił się i czy zadania w Harmonogramie nie nachodzą na siebie.", ERodzajInfo.Blad);
             return false;
         }
 
@@ -311,7 +311,7 @@ namespace modul_nexo.Serwis
         private void SprobujWczytacProfilDoRaportu()
         {
             try { WczytajUstawieniaIProfil(); }
-            catch (Exception ex) { _plikLog.Loguj("Nie wczytano profilu do raportu: " + ex.Message, ERodzajInfo.Ostrzezenia); }
+            catch (Exception ex) { _plikLog.Loguj("Nie wczytano profilu do raportu: " + ex.Message, ERodzajInfo.Ostrzezenie); }
         }
 
         // ---------------------------------------------------------- profil
@@ -354,7 +354,7 @@ namespace modul_nexo.Serwis
             if (!_profil.Email_WlaczWysylke)
                 throw new BladKrytycznyWsadu("W profilu \"" + _profil.NazwaProfilu + "\" wyłączona jest funkcja wysyłania e-maili (moduł Ustawienia → „Włącz funkcję wysyłania e-maili”). Wsad nie ma jak wysłać wiadomości.");
 
-            _log.Loguj($"Wczytano profil \"{_profil.NazwaProfilu}\" (serwer: {_profil.SQL_Server}, podmiot: {_profil.SQL_Database}, operator: {_profil.ERP_Operator}).", ERodzajInfo.Informacja);
+            _log.Loguj($"Wczytano profil \"{_profil.NazwaProfilu}\" (serwer: {_profil.SQL_Server}, podmiot: {_profil.SQL_Database}, operator: {_profil.ERP_Operator}).", ERodzajInfo.Zwykly);
 
             SprawdzDostepDoHasel();
         }
@@ -390,7 +390,7 @@ namespace modul_nexo.Serwis
         private void SprawdzBramkeLicencji()
         {
             // Świeży stan licencji programu przed decyzją o trybie demo.
-            StatusLicencji statusProgramu = WysylkaSerwis.OdswiezStanLicencji(_profil);
+            StatusLicencji statusProgramu = WysylkaSerwis.OdswiezStanLicencji(_profil, null);
 
             // Demo mode stops the run even when All Inclusive would be valid. It is read after the
             // refresh above so the decision uses the fresh state.
@@ -427,7 +427,7 @@ namespace modul_nexo.Serwis
             // A status taken from a cached copy or inside a transition period is logged as a
             // warning even though it is accepted.
             _log.Loguj($"{rodzaj}: {s.OpisTerminuIZrodla()}.",
-                s.ZKopiiZamiastSerwera || s.WOkresiePrzejsciowym ? ERodzajInfo.Ostrzezenia : ERodzajInfo.OK);
+                s.ZKopiiZamiastSerwera || s.WOkresiePrzejsciowym ? ERodzajInfo.Ostrzezenie : ERodzajInfo.Sukces);
         }
 
         // ---------------------------------------------------------- uruchomienie sfery i walidacja NIPu
@@ -444,14 +444,14 @@ namespace modul_nexo.Serwis
             // that follows will surface the real error.
             if (wersja == null)
             {
-                _log.Loguj($"Nie udało się odczytać wersji nexo podmiotu „{_profil.SQL_Database}” (brak dostępu do bazy albo inna struktura bazy). Próbuję dalej; jeśli sfera nie wstanie, przyczyna będzie w kolejnym wpisie.", ERodzajInfo.Ostrzezenia);
+                _log.Loguj($"Nie udało się odczytać wersji nexo podmiotu „{_profil.SQL_Database}” (brak dostępu do bazy albo inna struktura bazy). Próbuję dalej; jeśli sfera nie wstanie, przyczyna będzie w kolejnym wpisie.", ERodzajInfo.Ostrzezenie);
             }
             else if (PolaczenieNexo.WersjaPonizejMinimalnej(wersja))
             {
                 throw new BladKrytycznyWsadu($"Podmiot „{_profil.SQL_Database}” ma nexo w wersji {wersja}. " +
                     PolaczenieNexo.PowodWersjaPonizejMinimalnej + " Sfera nie została uruchomiona, nic nie wysłano.");
             }
-            else _log.Loguj($"Wersja nexo podmiotu „{_profil.SQL_Database}”: {wersja} (wymagana od 62).", ERodzajInfo.Informacja);
+            else _log.Loguj($"Wersja nexo podmiotu „{_profil.SQL_Database}”: {wersja} (wymagana od 62).", ERodzajInfo.Zwykly);
 
             ZalogujStanDostosowania(wersja);
         }
@@ -460,7 +460,7 @@ namespace modul_nexo.Serwis
         {
             if (!UIManager.Ustawienia.Dostosowano)
             {
-                _log.Loguj("Program nie ma zapisanego dostosowania do wersji podmiotu. Jeśli pliki nexo skopiował ręcznie administrator, to w porządku. W przeciwnym razie sfera nie wstanie — uruchom program w trybie okienkowym i użyj przycisku „Dostosuj do tego podmiotu”.", ERodzajInfo.Ostrzezenia);
+                _log.Loguj("Program nie ma zapisanego dostosowania do wersji podmiotu. Jeśli pliki nexo skopiował ręcznie administrator, to w porządku. W przeciwnym razie sfera nie wstanie — uruchom program w trybie okienkowym i użyj przycisku „Dostosuj do tego podmiotu”.", ERodzajInfo.Ostrzezenie);
                 return;
             }
 
@@ -477,9 +477,9 @@ namespace modul_nexo.Serwis
                 _log.Loguj($"Program zapisano jako dostosowany do wersji nexo {dostosowaneDo}, a podmiot " +
                     $"„{_profil.SQL_Database}” ma wersję {wersjaPodmiotu}. Jeśli sfera nie wstanie, to najpewniej " +
                     "ta przyczyna (np. zaktualizowano Subiekta nexo PRO) — wtedy użyj „Dostosuj do tego podmiotu”. " +
-                    "Próbuję dalej, bo pliki mógł skopiować ręcznie administrator.", ERodzajInfo.Ostrzezenia);
+                    "Próbuję dalej, bo pliki mógł skopiować ręcznie administrator.", ERodzajInfo.Ostrzezenie);
             else
-                _log.Loguj($"Program dostosowany do wersji nexo {dostosowaneDo}, podmiot ma {wersjaPodmiotu}.", ERodzajInfo.Informacja);
+                _log.Loguj($"Program dostosowany do wersji nexo {dostosowaneDo}, podmiot ma {wersjaPodmiotu}.", ERodzajInfo.Zwykly);
         }
 
         /// <summary>
@@ -487,7 +487,7 @@ namespace modul_nexo.Serwis
         /// </summary>
         private void UruchomSfereIZwalidujNip()
         {
-            _log.Loguj("Uruchamianie sfery Subiekta nexo PRO (to może chwilę potrwać)...", ERodzajInfo.Informacja);
+            _log.Loguj("Uruchamianie sfery Subiekta nexo PRO (to może chwilę potrwać)...", ERodzajInfo.Zwykly);
 
             // Tylko dane wybranego profilu — nazwisko i hasło operatora idą z niego, nie z ostatnich ustawień profilu okienkowego.
             DanePolaczeniaZeStartu.Ustaw(_profil.SQL_Server, _profil.SQL_Database, _profil.ERP_Operator, _profil.ERP_OperatorPass,
@@ -498,7 +498,7 @@ namespace modul_nexo.Serwis
             try { _nexo = PolaczenieNexo.Uruchom(); }
             catch (Exception ex) { throw new BladKrytycznyWsadu(ex.Message, ex); }
 
-            _log.Loguj("Sfera uruchomiona, operator \"" + _profil.ERP_Operator + "\" zalogowany.", ERodzajInfo.OK);
+            _log.Loguj("Sfera uruchomiona, operator \"" + _profil.ERP_Operator + "\" zalogowany.", ERodzajInfo.Sukces);
 
             string nipLicencji = (_profil.Licencja_NIP ?? "").Trim();
             string nipPodmiotu = "";
@@ -512,7 +512,7 @@ namespace modul_nexo.Serwis
 
             // The flag is set only after the NIP check has passed.
             UstawieniaGlobalne.NexoUruchomione = true;
-            _log.Loguj("NIP podmiotu (" + nipPodmiotu + ") zgodny z NIP licencji.", ERodzajInfo.Informacja);
+            _log.Loguj("NIP podmiotu (" + nipPodmiotu + ") zgodny z NIP licencji.", ERodzajInfo.Zwykly);
 
             // Log uruchomienia do serwera licencyjnego
             LogSerwera.WyslijLogUruchomienia(nipLicencji, nipPodmiotu, _profil.SQL_Database);
@@ -528,15 +528,15 @@ namespace modul_nexo.Serwis
             switch (_akcja)
             {
                 case AKCJA_PRZYPOMNIENIA:
-                    _log.Loguj($"Pobieranie dokumentów z terminem płatności za {_profil.Reminders_DaysBeforeDue} dni...", ERodzajInfo.Informacja);
+                    _log.Loguj($"Pobieranie dokumentów z terminem płatności za {_profil.Reminders_DaysBeforeDue} dni...", ERodzajInfo.Zwykly);
                     return serwis.PobierzPrzypomnienia(_profil.Reminders_DaysBeforeDue, _profil.Reminders_Zalegle, true);
 
                 case AKCJA_MONIT1:
-                    _log.Loguj($"Pobieranie dokumentów przeterminowanych o co najmniej {_profil.Monit1_DaysPastDue} dni (Monit 1)...", ERodzajInfo.Informacja);
+                    _log.Loguj($"Pobieranie dokumentów przeterminowanych o co najmniej {_profil.Monit1_DaysPastDue} dni (Monit 1)...", ERodzajInfo.Zwykly);
                     return serwis.PobierzMonity1(_profil.Monit1_DaysPastDue);
 
                 case AKCJA_MONIT2:
-                    _log.Loguj($"Pobieranie dokumentów do drugiego monitu (Monit 1 wysłany co najmniej {_profil.Monit2_DniOdMonitu1} dni temu, brak wpłaty)...", ERodzajInfo.Informacja);
+                    _log.Loguj($"Pobieranie dokumentów do drugiego monitu (Monit 1 wysłany co najmniej {_profil.Monit2_DniOdMonitu1} dni temu, brak wpłaty)...", ERodzajInfo.Zwykly);
                     // The second dunning uses both thresholds: days past due from Monit 1 and days
                     // since Monit 1 was sent.
                     return serwis.PobierzMonity2(_profil.Monit1_DaysPastDue, _profil.Monit2_DniOdMonitu1);
@@ -570,19 +570,19 @@ namespace modul_nexo.Serwis
             Profil profilDoKonta = ProfilDoRaportu();
             if (profilDoKonta == null)
             {
-                _log.Loguj("Nie ma jak wysłać raportu — nie wczytano profilu z kontem SMTP.", ERodzajInfo.Ostrzezenia);
+                _log.Loguj("Nie ma jak wysłać raportu — nie wczytano profilu z kontem SMTP.", ERodzajInfo.Ostrzezenie);
                 return;
             }
             if (!profilDoKonta.Logi_WysylajRaport)
             {
-                _log.Loguj("Wysyłka raportu z trybu wsadowego jest wyłączona w profilu — pomijam (log zapisany w pliku).", ERodzajInfo.Informacja);
+                _log.Loguj("Wysyłka raportu z trybu wsadowego jest wyłączona w profilu — pomijam (log zapisany w pliku).", ERodzajInfo.Zwykly);
                 return;
             }
 
             string adres = (profilDoKonta.Logi_AdresAdmina ?? "").Trim();
             if (string.IsNullOrWhiteSpace(adres))
             {
-                _log.Loguj("Wysyłka raportu włączona, ale nie podano adresu administratora — pomijam.", ERodzajInfo.Ostrzezenia);
+                _log.Loguj("Wysyłka raportu włączona, ale nie podano adresu administratora — pomijam.", ERodzajInfo.Ostrzezenie);
                 return;
             }
 
@@ -591,7 +591,7 @@ namespace modul_nexo.Serwis
             bool sąBłędy = bladKrytyczny != null || _bufor.BylyBledy || (wynik != null && (wynik.Bledy > 0 || wynik.BledyZnacznika > 0));
             if (profilDoKonta.Logi_Tryb == ETrybRaportu.TylkoBledy && !sąBłędy)
             {
-                _log.Loguj("Bez błędów, a raport ustawiony na „tylko błędy” — nie wysyłam.", ERodzajInfo.Informacja);
+                _log.Loguj("Bez błędów, a raport ustawiony na „tylko błędy” — nie wysyłam.", ERodzajInfo.Zwykly);
                 return;
             }
 
@@ -611,16 +611,16 @@ namespace modul_nexo.Serwis
                     TrescRaportu(kod, bladKrytyczny, wynik, sąBłędy), kopiaLogu ?? _plikLog.SciezkaPliku);
                 // Written only to the file, because the report body has already been built from
                 // the buffer.
-                _plikLog.Loguj("Wysłano raport z trybu wsadowego na adres: " + adres + ".", ERodzajInfo.Informacja);
+                _plikLog.Loguj("Wysłano raport z trybu wsadowego na adres: " + adres + ".", ERodzajInfo.Zwykly);
             }
-            catch (Exception ex) { _plikLog.Loguj("Nie udało się wysłać raportu na adres " + adres + ": " + ex.Message, ERodzajInfo.Bledy); }
+            catch (Exception ex) { _plikLog.Loguj("Nie udało się wysłać raportu na adres " + adres + ": " + ex.Message, ERodzajInfo.Blad); }
             finally
             {
                 // The temporary copy is removed whether sending succeeded or threw.
                 if (kopiaLogu != null)
                 {
                     try { File.Delete(kopiaLogu); }
-                    catch (Exception ex) { _plikLog.Loguj("Nie usunięto kopii logu z katalogu tymczasowego: " + ex.Message, ERodzajInfo.Ostrzezenia); }
+                    catch (Exception ex) { _plikLog.Loguj("Nie usunięto kopii logu z katalogu tymczasowego: " + ex.Message, ERodzajInfo.Ostrzezenie); }
                 }
             }
         }
@@ -642,7 +642,7 @@ namespace modul_nexo.Serwis
             }
             catch (Exception ex)
             {
-                _plikLog.Loguj("Nie udało się skopiować logu do załącznika (" + ex.Message + "), załączam oryginał.", ERodzajInfo.Ostrzezenia);
+                _plikLog.Loguj("Nie udało się skopiować logu do załącznika (" + ex.Message + "), załączam oryginał.", ERodzajInfo.Ostrzezenie);
                 return null;
             }
         }
@@ -664,7 +664,7 @@ namespace modul_nexo.Serwis
                 Profil aktywny = UIManager.Ustawienia?.Aktywny;
                 if (aktywny != null && aktywny.Logi_WysylajRaport && !string.IsNullOrWhiteSpace(aktywny.Logi_AdresAdmina))
                 {
-                    _log.Loguj($"Raport wysyłany kontem profilu aktywnego (\"{aktywny.NazwaProfilu}\"), bo profilu \"{_nazwaProfilu}\" nie udało się wczytać.", ERodzajInfo.Informacja);
+                    _log.Loguj($"Raport wysyłany kontem profilu aktywnego (\"{aktywny.NazwaProfilu}\"), bo profilu \"{_nazwaProfilu}\" nie udało się wczytać.", ERodzajInfo.Zwykly);
                     return aktywny;
                 }
             }
@@ -794,23 +794,23 @@ namespace modul_nexo.Serwis
         private void ZapiszNaglowek()
         {
             var zestaw = UstawieniaGlobalne.Pobierz_DaneDodatku();
-            _log.Loguj($"=== {zestaw.Nazwa} 1.2.0, tryb wsadowy ===", ERodzajInfo.Naglowki);
+            _log.Loguj($"=== {zestaw.Nazwa} 1.2.0, tryb wsadowy ===", ERodzajInfo.Naglowek);
 
             // Nazwy przełączników z _args to tekst z obcego wywołania — wartości do logu tylko dla rozpoznanych.
             _log.Loguj("Parametry: " + string.Join(" ", _args.Select(a => ZnanePrzelaczniki.Contains(a.Key, StringComparer.OrdinalIgnoreCase)
                 ? a.Key + " „" + a.Value + "”"
-                : NazwaDoLogu(a.Key) + " (wartość pominięta)")), ERodzajInfo.Informacja);
+                : NazwaDoLogu(a.Key) + " (wartość pominięta)")), ERodzajInfo.Zwykly);
 
             int sesja = Process.GetCurrentProcess().SessionId;
             _log.Loguj($"Komputer {Environment.MachineName}, konto Windows {Environment.UserDomainName}\\{Environment.UserName}, sesja {sesja} " +
                        $"({(Environment.UserInteractive && sesja != 0 ? "interaktywna" : "bez pulpitu, np. zadanie Harmonogramu bez zalogowanego użytkownika")}), " +
-                       $"proces {Environment.ProcessId}.", ERodzajInfo.Informacja);
+                       $"proces {Environment.ProcessId}.", ERodzajInfo.Zwykly);
         }
 
         private void Etap(string nazwa)
         {
             // Pre-increment, so the first stage is numbered 1.
-            _log.Loguj($"Etap {++_nrEtapu}: {nazwa} (od startu {_czas.Elapsed.TotalSeconds:0.0} s)", ERodzajInfo.Informacja);
+            _log.Loguj($"Etap {++_nrEtapu}: {nazwa} (od startu {_czas.Elapsed.TotalSeconds:0.0} s)", ERodzajInfo.Zwykly);
         }
 
         /// <summary>
@@ -832,16 +832,16 @@ namespace modul_nexo.Serwis
                                                  .Where(p => p.LastWriteTime < granica))
                 {
                     try { plik.Delete(); usuniete++; }
-                    catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { _plikLog.Loguj("Nie usunięto starego logu " + plik.Name + ": " + ex.Message, ERodzajInfo.Informacja); }
+                    catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { _plikLog.Loguj("Nie usunięto starego logu " + plik.Name + ": " + ex.Message, ERodzajInfo.Zwykly); }
                 }
             }
             catch (Exception ex)
             {
-                _plikLog.Loguj("Nie udało się posprzątać starych logów: " + ex.Message, ERodzajInfo.Ostrzezenia);
+                _plikLog.Loguj("Nie udało się posprzątać starych logów: " + ex.Message, ERodzajInfo.Ostrzezenie);
             }
 
             // The count includes only files actually deleted.
-            if (usuniete > 0) _plikLog.Loguj($"Usunięto {usuniete} logów wsadu starszych niż {DNI_PRZECHOWYWANIA_LOGOW} dni.", ERodzajInfo.Informacja);
+            if (usuniete > 0) _plikLog.Loguj($"Usunięto {usuniete} logów wsadu starszych niż {DNI_PRZECHOWYWANIA_LOGOW} dni.", ERodzajInfo.Zwykly);
         }
 
         /// <summary>Opis kodu wyjścia trybu wsadowego (0 OK, 1 wykonano z błędami, 2 błąd krytyczny, 3 pominięto — ta akcja już działa).</summary>

@@ -121,7 +121,7 @@ namespace modul_nexo.Serwis
             _log = log ?? new AkcjaLog((s, r) => { });
             // log z warstwy dokumentów → do naszego logu
             if (_nexo?.Dokumenty != null)
-                _nexo.Dokumenty.OnLog = w => _log.Loguj(w?.Wiadomosc ?? "", w?.RodzajInfo ?? ERodzajInfo.Informacje);
+                _nexo.Dokumenty.OnLog = w => _log.Loguj(w?.Wiadomosc ?? "", w?.RodzajInfo ?? ERodzajInfo.Zwykly);
         }
 
         /// <summary>Parametry wysyłki przypomnienia o płatności.</summary>
@@ -205,11 +205,11 @@ namespace modul_nexo.Serwis
             // queried on its own.
             var dni = DniPrzypomnien(dniPrzedTerminem, zalegle, piatek);
             if (piatek)
-                _log.Loguj("Dziś piątek — tryb weekendowy (pobieranie dla wybranego dnia oraz dwóch kolejnych).", ERodzajInfo.Informacje);
+                _log.Loguj("Dziś piątek — tryb weekendowy (pobieranie dla wybranego dnia oraz dwóch kolejnych).", ERodzajInfo.Zwykly);
 
             // Przedział zaczyna się wcześniej niż wybrany dzień — pobierane są też zaległe.
             if (dni[0] < dniPrzedTerminem)
-                _log.Loguj($"Także zaległe: termin płatności za {dni[0]}-{dniPrzedTerminem - 1} dni, bez wysłanego przypomnienia.", ERodzajInfo.Informacje);
+                _log.Loguj($"Także zaległe: termin płatności za {dni[0]}-{dniPrzedTerminem - 1} dni, bez wysłanego przypomnienia.", ERodzajInfo.Zwykly);
 
             // Każdy dzień to osobne zapytanie do nexo; dla dni zaległych pomijane są faktury wystawione
             // po dniu, w którym przypomnienie powinno było wyjść.
@@ -236,7 +236,7 @@ namespace modul_nexo.Serwis
                 lacznie = lacznie.GroupBy(d => d.Id).Select(g => g.First()).ToList();
                 if (lacznie.Count < przed)
                     _log.Loguj($"{(piatek && !zalegle ? "Tryb weekendowy: scalono" : "Scalono")} {przed - lacznie.Count} powtórzeń tego samego " +
-                               "dokumentu (rata z terminem w więcej niż jednym z badanych dni).", ERodzajInfo.Informacje);
+                               "dokumentu (rata z terminem w więcej niż jednym z badanych dni).", ERodzajInfo.Zwykly);
             }
             return lacznie;
         }
@@ -253,7 +253,7 @@ namespace modul_nexo.Serwis
             var zostawione = czesc.Where(d => d.DataWystawienia.Date <= czasPrzypomnienia).ToList();
             if (zostawione.Count < czesc.Count)
                 _log.Loguj($"Zaległe z terminem za {dzien} dni: pominięte faktury wystawione po {czasPrzypomnienia:dd.MM.yyyy}, " +
-                           $"czyli po dniu, w którym przypomnienie powinno było wyjść (liczba: {czesc.Count - zostawione.Count}).", ERodzajInfo.Informacje);
+                           $"czyli po dniu, w którym przypomnienie powinno było wyjść (liczba: {czesc.Count - zostawione.Count}).", ERodzajInfo.Zwykly);
             return zostawione;
         }
 
@@ -411,7 +411,7 @@ namespace modul_nexo.Serwis
                     var pominiecie = new WynikWysylki { PominietoJuzDziala = true };
                     _log.Loguj($"Pominięto wysyłkę ({p.NazwaAkcji}) — ta sama akcja profilu \"{_profil.NazwaProfilu}\" już trwa " +
                                "(inne okno albo zadanie z Harmonogramu). Nic nie wysłano, żeby te same wiadomości nie poszły dwa razy.",
-                        ERodzajInfo.Błędy);
+                        ERodzajInfo.Blad);
                     return pominiecie;
                 }
 
@@ -444,7 +444,7 @@ namespace modul_nexo.Serwis
 
             if (string.IsNullOrWhiteSpace(p.KluczAkcji))
             {
-                _log.Loguj("UWAGA: akcja bez klucza blokady — wysyłka bez zabezpieczenia przed zdublowaniem.", ERodzajInfo.Ostrzeżenia);
+                _log.Loguj("UWAGA: akcja bez klucza blokady — wysyłka bez zabezpieczenia przed zdublowaniem.", ERodzajInfo.Ostrzezenie);
                 udaloSie = true;
                 return null;
             }
@@ -460,7 +460,7 @@ namespace modul_nexo.Serwis
             {
                 _log.Loguj("Nie udało się założyć blokady akcji: " + ex.Message +
                            ". Wysyłka rusza bez zabezpieczenia przed zdublowaniem — upewnij się, że ta sama akcja tego profilu nie działa równolegle.",
-                    ERodzajInfo.Ostrzeżenia);
+                    ERodzajInfo.Ostrzezenie);
                 udaloSie = true;
                 return null;
             }
@@ -483,7 +483,7 @@ namespace modul_nexo.Serwis
                 _log.Loguj($"Nie udało się utworzyć katalogu na PDF-y „{katalog}”: {ex.Message}. Używam katalogu " +
                            "nadrzędnego. Jeśli pracuje kilka profili równocześnie, ustaw każdemu WŁASNY katalog PDF " +
                            "(Ustawienia → Wysyłka e-mail → „Lokalizacje plików PDF”) — inaczej dokumenty o tym samym " +
-                           "numerze mogą się nadpisać.", ERodzajInfo.Ostrzeżenia);
+                           "numerze mogą się nadpisać.", ERodzajInfo.Ostrzezenie);
                 // The parent is still created if possible so that PDF generation has somewhere to
                 // write.
                 try { Directory.CreateDirectory(nadrzedny); } catch { }
@@ -497,7 +497,7 @@ namespace modul_nexo.Serwis
             var wynik = new WynikWysylki();
             if (dokumenty == null || dokumenty.Count == 0)
             {
-                _log.Loguj("Brak dokumentów do wysyłki.", ERodzajInfo.Ostrzeżenia);
+                _log.Loguj("Brak dokumentów do wysyłki.", ERodzajInfo.Ostrzezenie);
                 return wynik;
             }
 
@@ -508,7 +508,7 @@ namespace modul_nexo.Serwis
 
             if (UstawieniaGlobalne.Demo)
             {
-                _log.Loguj("Tryb DEMO. " + UstawieniaGlobalne.OpisPowoduDemo(), ERodzajInfo.Ostrzeżenia);
+                _log.Loguj("Tryb DEMO. " + UstawieniaGlobalne.OpisPowoduDemo(), ERodzajInfo.Ostrzezenie);
 
                 // Without this flag, demo mode still sends, but only within the global and per-run
                 // demo limits checked per document.
@@ -516,7 +516,7 @@ namespace modul_nexo.Serwis
                 {
                     wynik.PrzerwanoBrakLicencji = true;
                     _log.Loguj("Przerwano bez wysyłania — ta operacja wymaga aktywnej licencji, a stan licencji sprawdzony " +
-                               "tuż przed wysyłką wskazuje tryb demo.", ERodzajInfo.Błędy);
+                               "tuż przed wysyłką wskazuje tryb demo.", ERodzajInfo.Blad);
                     return wynik;
                 }
             }
@@ -531,26 +531,26 @@ namespace modul_nexo.Serwis
             // Counts only consecutive SMTP timeouts. A successful send or any other exception
             // resets it. Skipped documents and PDF failures leave it unchanged.
             int timeoutyPodRzad = 0;
-            _log.Loguj($"Rozpoczęto wysyłkę ({p.NazwaAkcji}) dla {suma} dokumentów.", ERodzajInfo.Nagłówki);
+            _log.Loguj($"Rozpoczęto wysyłkę ({p.NazwaAkcji}) dla {suma} dokumentów.", ERodzajInfo.Naglowek);
 
             foreach (var si in dokumenty)
             {
                 // Cancellation is honoured only between documents, so a document already being
                 // sent and marked finishes first.
-                if (ct.IsCancellationRequested) { wynik.Anulowano = true; _log.Loguj("Anulowano przez użytkownika.", ERodzajInfo.Ostrzeżenia); break; }
+                if (ct.IsCancellationRequested) { wynik.Anulowano = true; _log.Loguj("Anulowano przez użytkownika.", ERodzajInfo.Ostrzezenie); break; }
                 idx++;
                 try
                 {
                     if (string.IsNullOrWhiteSpace(si.Email))
                     {
                         Raport(postep, idx, suma, "Wysyłanie", si, "Brak Email", false, domkniety: true);
-                        _log.Loguj($"Pominięto {si.Numer} — brak adresu e-mail.", ERodzajInfo.Ostrzeżenia);
+                        _log.Loguj($"Pominięto {si.Numer} — brak adresu e-mail.", ERodzajInfo.Ostrzezenie);
                         wynik.Pominiete++; continue;
                     }
                     if (wyjatki.Contains(si.Email.Trim().ToLowerInvariant()))
                     {
                         Raport(postep, idx, suma, "Wysyłanie", si, "Pominięto (Wyjątek)", false, domkniety: true);
-                        _log.Loguj($"Pominięto {si.Numer} — adres {si.Email} jest na liście wyjątków.", ERodzajInfo.Ostrzeżenia);
+                        _log.Loguj($"Pominięto {si.Numer} — adres {si.Email} jest na liście wyjątków.", ERodzajInfo.Ostrzezenie);
                         wynik.Pominiete++; continue;
                     }
                     if (UstawieniaGlobalne.Demo)
@@ -564,21 +564,21 @@ namespace modul_nexo.Serwis
                                 ? "Uwaga: przyczyną trybu demo jest błąd pobrania licencji — sprawdź status licencji."
                                 : "Zakup licencję, aby wysyłać dalej.";
                             _log.Loguj($"Wersja DEMO — osiągnięto globalny limit 20 wysyłek. " +
-                                       $"{si.Numer} NIE wysłany. {sciana}", ERodzajInfo.Ostrzeżenia);
+                                       $"{si.Numer} NIE wysłany. {sciana}", ERodzajInfo.Ostrzezenie);
                             wynik.Pominiete++; continue;
                         }
                         if (LicznikWysylekDemo.OsiagnietoLimitUruchomienia())
                         {
                             Raport(postep, idx, suma, "Demo", si, "DEMO — limit na uruchomienie", false, domkniety: true);
                             _log.Loguj($"Wersja DEMO — w jednym uruchomieniu wysyłane są maks. 2 wiadomości. " +
-                                       $"{si.Numer}: byłoby wysłane do {si.Email}, ale to wersja demo (nie wysłano).", ERodzajInfo.Ostrzeżenia);
+                                       $"{si.Numer}: byłoby wysłane do {si.Email}, ale to wersja demo (nie wysłano).", ERodzajInfo.Ostrzezenie);
                             wynik.Pominiete++; continue;
                         }
                     }
 
                     // PDF
                     Raport(postep, idx, suma, "Generowanie PDF", si, "Generowanie PDF...", false, domkniety: false);
-                    _log.Loguj($"Przetwarzanie ({p.NazwaAkcji}): {si.Numer}...", ERodzajInfo.Informacje);
+                    _log.Loguj($"Przetwarzanie ({p.NazwaAkcji}): {si.Numer}...", ERodzajInfo.Zwykly);
                     string plikPdf = ""; string bladPdf = null;
                     try
                     {
@@ -597,7 +597,7 @@ namespace modul_nexo.Serwis
                         Raport(postep, idx, suma, "Błąd", si, "Błąd PDF: " + bladPdf, false, domkniety: true);
                         _log.Loguj($"BŁĄD: {si.Numer} — nie udało się przygotować PDF: {bladPdf}. Wiadomość NIE została wysłana, " +
                                    "bo wezwanie bez faktury nie ma sensu. Dokument nie został oznaczony w nexo — pójdzie przy następnym " +
-                                   "uruchomieniu, gdy przyczyna zniknie.", ERodzajInfo.Błędy);
+                                   "uruchomieniu, gdy przyczyna zniknie.", ERodzajInfo.Blad);
                         wynik.Bledy++;
                         continue;
                     }
@@ -625,7 +625,7 @@ namespace modul_nexo.Serwis
                         // marked by hand.
                         string adv = p.WybierzPoleAdv(si);
                         _nexo.Dokumenty.Ustaw_WyslanoPoleWlasneAdv(si.Id, adv);
-                        _log.Loguj($"Oznaczono wysyłkę w nexo (pole {adv}) dla {si.Numer}.", ERodzajInfo.Informacje);
+                        _log.Loguj($"Oznaczono wysyłkę w nexo (pole {adv}) dla {si.Numer}.", ERodzajInfo.Zwykly);
                     }
                     catch (System.Exception exAdv)
                     {
@@ -633,7 +633,7 @@ namespace modul_nexo.Serwis
                         wynik.BledyZnacznika++;
                         _log.Loguj($"BŁĄD: {si.Numer} — e-mail wysłany, ale nie udało się zapisać znacznika wysyłki w nexo: " +
                                    $"{OpisWyjatku.WJednejLinii(exAdv)}. Dokument wróci na listę przy następnym pobraniu i wiadomość pójdzie DRUGI RAZ, " +
-                                   "jeśli nie oznaczysz go ręcznie w nexo.", ERodzajInfo.Błędy);
+                                   "jeśli nie oznaczysz go ręcznie w nexo.", ERodzajInfo.Blad);
                     }
                 }
                 catch (BladTimeoutSmtp tex)
@@ -642,7 +642,7 @@ namespace modul_nexo.Serwis
                     timeoutyPodRzad++;
                     Raport(postep, idx, suma, "Błąd", si, "Błąd: " + tex.Message, false, domkniety: true);
                     _log.Loguj($"BŁĄD przy {si.Numer}: {OpisWyjatku.WJednejLinii(tex)} — timeout {timeoutyPodRzad} z {LIMIT_TIMEOUTOW_SMTP} pod rząd.",
-                               ERodzajInfo.Błędy);
+                               ERodzajInfo.Blad);
                     wynik.Bledy++;
 
                     // Example: with a limit of 10, the tenth timeout in a row stops the loop.
@@ -660,12 +660,12 @@ namespace modul_nexo.Serwis
                     // restarts.
                     timeoutyPodRzad = 0;
                     Raport(postep, idx, suma, "Błąd", si, "Błąd: " + ex.Message, false, domkniety: true);
-                    _log.Loguj("BŁĄD przy " + si.Numer + ": " + OpisWyjatku.WJednejLinii(ex), ERodzajInfo.Błędy);
+                    _log.Loguj("BŁĄD przy " + si.Numer + ": " + OpisWyjatku.WJednejLinii(ex), ERodzajInfo.Blad);
                     wynik.Bledy++;
                 }
             }
 
-            _log.Loguj($"Zakończono. {wynik}", ERodzajInfo.Nagłówki);
+            _log.Loguj($"Zakończono. {wynik}", ERodzajInfo.Naglowek);
             return wynik;
         }
 
@@ -680,7 +680,7 @@ namespace modul_nexo.Serwis
             _log.Loguj($"WATCHDOG SMTP: przerwano wysyłkę ({p.NazwaAkcji}) — serwer {serwer} nie odpowiedział {LIMIT_TIMEOUTOW_SMTP} razy pod rząd. " +
                        $"Zatrzymano na dokumencie {zatrzymanoNa} z {suma}. Dokumenty, do których nie doszła wysyłka, NIE zostały oznaczone w nexo " +
                        "i pójdą przy następnym uruchomieniu — nic nie przepadło. Sprawdź dostępność serwera poczty i ustawienia SMTP w profilu.",
-                ERodzajInfo.Błędy);
+                ERodzajInfo.Blad);
 
             NotyfikacjaWindows.Pokaz("Monitor płatności — przerwano wysyłkę",
                 $"Serwer SMTP {serwer} nie odpowiada. Profil \"{_profil.NazwaProfilu}\", {p.NazwaAkcji}: wysłano {wynik.Sukcesy} " +
