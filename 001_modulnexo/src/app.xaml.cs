@@ -125,7 +125,7 @@ namespace modul_nexo
             catch (Exception ex)
             {
                 // Ostatnia siatka bezpieczenstwa
-                ZalogujWsad(nazwaProfilu, akcja, $"Nieobsłużony błąd trybu wsadowego: {ex}", ERPnexo.ERodzajInfo.Błąd);
+                ZalogujWsad(nazwaProfilu, akcja, $"Nieobsłużony błąd trybu wsadowego: {ex}", ERPnexo.ERodzajInfo.Blad);
             }
 
             Environment.Exit(kod);

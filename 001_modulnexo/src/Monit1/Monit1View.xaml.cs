@@ -405,7 +405,7 @@ namespace modul_nexo.Monit1
             catch (OperationCanceledException)
             {
                 txtStatus.Text = "Pobieranie anulowane.";
-                log.Loguj("Pobieranie anulowane przez użytkownika.", ERPnexo.ERodzajInfo.Nfo);
+                log.Loguj("Pobieranie anulowane przez użytkownika.", ERPnexo.ERodzajInfo.Zwykly);
             }
             catch (Exception ex)
             {
@@ -516,9 +516,9 @@ namespace modul_nexo.Monit1
                     txtStatus.Text = "Pominięto — ta akcja dla tego profilu już trwa.";
                     log.Loguj("Nie wysłano nic — ta sama akcja dla tego profilu już trwa " +
                               "(inne okno programu albo zadanie z Harmonogramu Windows).",
-                              ERPnexo.ERodzajInfo.Nfo);
+                              ERPnexo.ERodzajInfo.Zwykly);
                     log.Loguj("Poczekaj, aż tamten przebieg się zakończy, i spróbuj ponownie.",
-                              ERPnexo.ERodzajInfo.Nfo);
+                              ERPnexo.ERodzajInfo.Zwykly);
                     return;
                 }
 

@@ -113,7 +113,7 @@ namespace modul_nexo.PaymentReminders
         private ILog BudujLogger()
         {
             var plik = new PlikLog(UstawieniaGlobalne.SciezkaLogow, "przypomnienia");
-            var okno = new AkcjaLog((msg, rodzaj) => DodajLog(msg, rodzaj == ERodzajInfo.Error)); // błędy (ERodzajInfo.Error) pokażą się czerwono
+            var okno = new AkcjaLog((msg, rodzaj) => DodajLog(msg, rodzaj == ERodzajInfo.Blad)); // błędy (ERodzajInfo.Blad) pokażą się czerwono
             return new ZlozonyLog(plik, okno);
         }
 
@@ -393,28 +393,28 @@ namespace modul_nexo.PaymentReminders
             try
             {
                 txtStatus.Text = "Pobieranie danych z nexo...";
-                log.Loguj("Pobieranie listy dokumentów z nexo...", ERodzajInfo.Info);
+                log.Loguj("Pobieranie listy dokumentów z nexo...", ERodzajInfo.Zwykly);
 
                 // Here the token also goes to Task.Run, so a cancel before the task starts throws
                 // OperationCanceledException, which the first catch turns into the "cancelled"
                 // status.
-                var przefiltrowane = await Task.Run(() => serwis.PobierzPrzypomnienia(days, true, postep, ct), ct);
+                var przefiltrowane = await Task.Run(() => serwis.PobierzPrzypomnienia(days, UIManager.Ustawienia.Aktywny.Reminders_Zalegle, true, postep, ct), ct);
 
                 ListaDokumentow.Clear();
                 foreach (var doc in przefiltrowane) ListaDokumentow.Add(new DgvDocumentRow(doc));
 
                 txtStatus.Text = $"Pobrano {ListaDokumentow.Count} dokumentów do przypomnienia.";
-                log.Loguj($"Pobrano łącznie {ListaDokumentow.Count} dokumentów.", ERodzajInfo.Info);
+                log.Loguj($"Pobrano łącznie {ListaDokumentow.Count} dokumentów.", ERodzajInfo.Zwykly);
             }
             catch (OperationCanceledException)
             {
                 txtStatus.Text = "Pobieranie anulowane.";
-                log.Loguj("Pobieranie anulowane przez użytkownika.", ERodzajInfo.Warning);
+                log.Loguj("Pobieranie anulowane przez użytkownika.", ERodzajInfo.Ostrzezenie);
             }
             catch (Exception ex)
             {
                 txtStatus.Text = "Błąd pobierania.";
-                log.Loguj("Błąd pobierania: " + ex.Message, ERodzajInfo.Error);
+                log.Loguj("Błąd pobierania: " + ex.Message, ERodzajInfo.Blad);
             }
             finally
             {
@@ -553,9 +553,9 @@ namespace modul_nexo.PaymentReminders
                     log.Loguj(
                         "Nie wysłano nic — ta sama akcja dla tego profilu już trwa " +
                         "(inne okno programu albo zadanie z Harmonogramu Windows).",
-                        ERodzajInfo.Warning);
+                        ERodzajInfo.Ostrzezenie);
                     log.Loguj("Poczekaj, aż tamten przebieg się zakończy, i spróbuj ponownie.",
-                        ERodzajInfo.Warning);
+                        ERodzajInfo.Ostrzezenie);
                 }
                 else if (wynik.PrzerwanoWatchdogSmtp)
                 {
@@ -563,12 +563,12 @@ namespace modul_nexo.PaymentReminders
                     log.Loguj(
                         "Przerwano wysyłkę — serwer poczty nie odpowiedział 10 razy pod rząd. " +
                         $"Zdążyło wyjść: {wynik.Sukcesy}.",
-                        ERodzajInfo.Error);
+                        ERodzajInfo.Blad);
                     log.Loguj(
                         "Pozostałe dokumenty NIE zostały oznaczone w nexo, więc pójdą przy następnym uruchomieniu — nic nie przepadło.",
-                        ERodzajInfo.Error);
+                        ERodzajInfo.Blad);
                     log.Loguj("Sprawdź dostępność serwera poczty i ustawienia SMTP (moduł Ustawienia).",
-                        ERodzajInfo.Error);
+                        ERodzajInfo.Blad);
                 }
                 else
                 {
@@ -580,13 +580,13 @@ namespace modul_nexo.PaymentReminders
                                          : $"Zakończono. Wysłano {wynik.Sukcesy} przypomnień.") +
                         $" Pominięto: {wynik.Pominiete}, Błędy: {wynik.Bledy}" +
                         (wynik.BledyZnacznika > 0 ? $", bez znacznika w nexo: {wynik.BledyZnacznika}" : "") + ".",
-                        ERodzajInfo.Info);
-                    log.Loguj("Wysłane pozycje znikną z listy — zostaną na niej tylko te, do których nic nie poszło (pominięte i błędne). Możesz je poprawić i dosłać.", ERodzajInfo.Info);
+                        ERodzajInfo.Zwykly);
+                    log.Loguj("Wysłane pozycje znikną z listy — zostaną na niej tylko te, do których nic nie poszło (pominięte i błędne). Możesz je poprawić i dosłać.", ERodzajInfo.Zwykly);
                 }
             }
             catch (Exception ex)
             {
-                log.Loguj("Nieoczekiwany błąd wysyłki: " + ex.Message, ERodzajInfo.Error);
+                log.Loguj("Nieoczekiwany błąd wysyłki: " + ex.Message, ERodzajInfo.Blad);
             }
             finally
             {
