@@ -125,6 +125,7 @@ namespace modul_nexo
                 ZapiszPola();
                 // Sesja i pobrane listy dokumentów należą do poprzedniego profilu.
                 ZakonczSesje();
+                txtStan.Text = "Sesja nexo nie jest uruchomiona.";
                 widokPrzypomnien.WyczyscListe();
                 widokMonit1.WyczyscListe();
                 UIManager.Ustawienia.Aktywny = profil;
@@ -156,7 +157,7 @@ namespace modul_nexo
             UIManager.Ustawienia.Profile.Add(nowy);
             try { UIManager.Zapisz(); }
             catch (Exception ex) { MessageBox.Show("Błąd zapisu ustawień: " + ex.Message, "Błąd", MessageBoxButton.OK, MessageBoxImage.Error); }
-            PokazProfil();
+            comboProfil.Items.Refresh();
             // Przełączenie jak wybór z listy (w trakcie pracy modułu profil zostaje tylko dodany).
             comboProfil.SelectedItem = nowy;
         }
