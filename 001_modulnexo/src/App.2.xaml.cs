@@ -47,18 +47,17 @@ namespace modul_nexo
             for (int i = 0; i < e.Args.Length; i++)
             {
                 string arg = e.Args[i];
-                if (arg.StartsWith("-"))
+                if (arg.StartsWith("-") || arg.StartsWith("/"))
                 {
                     string? next = null;
                     // A value is consumed only when the next argument doesn't start with "-", so
                     // "-a -b" gives "-a" an empty value and "-b" stays a key of its own.
                     if (i + 1 < e.Args.Length && !e.Args[i + 1].StartsWith("-")) { next = e.Args[i + 1]; i++; }
-                    argsDict[arg] = next ?? string.Empty;
+                    // "/profil" is stored as "-profil", so both forms reach the batch run.
+                    argsDict["-" + arg.Substring(1)] = next ?? string.Empty;
                 }
             }
 
-            // Flags starting with "/" switch to batch mode too, yet the loop above never stores
-            // them, so their values don't reach the batch run.
             bool maFlaga = e.Args.Any(a => a.StartsWith("-") || a.StartsWith("/"));
             if (maFlaga)
             {

@@ -188,34 +188,43 @@ namespace ERPnexo
         {
             //Tworzenie nowego podmiotu 
             IPodmiot noweFirma = podmiotyManager.UtworzFirme();
-
-            // The signature is the cleaned NIP, cut to 64 characters when longer. A 70-character
-            // value keeps its first 64 characters.
-            var sygnatura = CzyscNip(preKontrahent.NIP);
-
-            noweFirma.Dane.Sygnatura.PelnaSygnatura = sygnatura.Length > 64 ? sygnatura.Substring(0, 64) : sygnatura;
-
-            // The address is added before the data is loaded, so WczytajDaneKontrahenta writes
-            // into an existing address rather than creating one.
-            noweFirma.DodajAdres();
-
-            WczytajDaneKontrahenta(preKontrahent, noweFirma.Dane);
-
-            // On a failed save the errors are printed and the object is disposed before the throw,
-            // so the editing object is released on both paths.
-            if (!noweFirma.Zapisz())
+            try
             {
-                noweFirma.WypiszBledy();
-                noweFirma.Dispose();
-                throw new System.Exception("Błąd podczas dodawania podmiotu " + preKontrahent.Nazwa + " - " + Rozszerzenia.getBledy());
+                // The signature is the cleaned NIP, cut to 64 characters when longer. A 70-character
+                // value keeps its first 64 characters.
+                var sygnatura = CzyscNip(preKontrahent.NIP);
+
+                noweFirma.Dane.Sygnatura.PelnaSygnatura = sygnatura.Length > 64 ? sygnatura.Substring(0, 64) : sygnatura;
+
+                // The address is added before the data is loaded, so WczytajDaneKontrahenta writes
+                // into an existing address rather than creating one.
+                noweFirma.DodajAdres();
+
+                WczytajDaneKontrahenta(preKontrahent, noweFirma.Dane);
+
+                // On a failed save the errors are printed and the object is disposed before the throw,
+                // so the editing object is released on both paths.
+                if (!noweFirma.Zapisz())
+                {
+                    noweFirma.WypiszBledy();
+                    noweFirma.Dispose();
+                    throw new System.Exception("Błąd podczas dodawania podmiotu " + preKontrahent.Nazwa + " - " + Rozszerzenia.getBledy());
+                }
+                else
+                {
+                    // The Id is read before Dispose. The record is then fetched again from the data
+                    // set, so callers get the saved entity and not the disposed editing object.
+                    var _idPodmiotu = noweFirma.Dane.Id;
+                    noweFirma.Dispose();
+                    return podmiotyManager.Dane.Wszystkie().FirstOrDefault(x => x.Id == _idPodmiotu);
+                }
             }
-            else
+            catch (System.Exception)
             {
-                // The Id is read before Dispose. The record is then fetched again from the data
-                // set, so callers get the saved entity and not the disposed editing object.
-                var _idPodmiotu = noweFirma.Dane.Id;
-                noweFirma.Dispose();
-                return podmiotyManager.Dane.Wszystkie().FirstOrDefault(x => x.Id == _idPodmiotu);
+                // Filling the data or the save itself may throw; the editing object is released
+                // then too.
+                try { noweFirma.Dispose(); } catch { }
+                throw;
             }
         }
 
@@ -513,7 +522,8 @@ namespace ERPnexo
             {
                 try
                 {
-                    // Closing errors are ignored so that shutdown never throws.
+                    // Closing errors are ignored so that shutdown never throws; the handle is
+                    // dropped either way, so CzySferaUruchomiona reports false afterwards.
                     if (Sfera != null)
                     {
                         Sfera.PodajPolaczenie().Close();
@@ -523,6 +533,7 @@ namespace ERPnexo
                 catch
                 {
                 }
+                Sfera = null;
             }
         }
 

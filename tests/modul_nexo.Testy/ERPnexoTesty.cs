@@ -154,6 +154,10 @@ namespace modul_nexo.Testy
             Assert.False(nexo.UstawWybranyMagazyn("mag"));
             Assert.Null(Ustawienia.WybranyMagazyn);
             Assert.Equal(nazwa, nexo.PobierzNazweDb());
+
+            nexo.ZakonczSfere();
+            Assert.False(nexo.CzySferaUruchomiona());
+            Assert.Throws<Exception>(() => nexo.ZalogujOperatoraSfery("Szef", ""));
         }
     }
 }
