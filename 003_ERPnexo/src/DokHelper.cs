@@ -131,13 +131,13 @@ namespace ERPnexo
 
 					// jezeli podmiot z bazy ma inny NIP niz jest w zamowieniu ustawionym na fakture
 					// dodatkowy opis w pozycji
-					string NIPzamowenia = podmiot.NIPSformatowany.Replace("-", "").Replace(" ", "");
-					string NIPzFV = order.DaneLic.NIP.Replace("-", "").Replace(" ", "");
+					string NIPpodmiotu = podmiot.NIPSformatowany.Replace("-", "").Replace(" ", "");
+					string NIPlicencji = order.DaneLic.NIP.Replace("-", "").Replace(" ", "");
 
 					// On a mismatch the invoice NIP goes on its own line first and the key line is
 					// appended after it. Otherwise the description holds only the key.
-					if (NIPzamowenia != NIPzFV)
-						pozycja.Opis = $"NIP: {NIPzFV}{Environment.NewLine}";
+					if (NIPpodmiotu != NIPlicencji)
+						pozycja.Opis = $"NIP: {NIPlicencji}{Environment.NewLine}";
 
 					pozycja.Opis += $"Klucz: {order.DaneLic.Klucz}";
 
@@ -212,8 +212,7 @@ namespace ERPnexo
             string pelnaSciezkaDoPliku = null;
 
 			// odczyt dokumentu z bazy
-			var z = dokumentySprzedazyManager.Dane.Wszystkie();
-			DokumentDS nexoDokument = z.FirstOrDefault(x => x.Id == idDok);
+			DokumentDS nexoDokument = dokumentySprzedazyManager.Dane.Wszystkie().FirstOrDefault(x => x.Id == idDok);
 
 			if (nexoDokument is null)
 				throw new Exception($"Nie znaleziono dokumentu o ID: {idDok}");
@@ -250,7 +249,7 @@ namespace ERPnexo
 
         public List<DokumentInfo> DokumentySprzedazyZTerminemPlatnosciZa(int iloscDni, CancellationToken ct = default)
         {
-            List<DokumentInfo> z = new List<DokumentInfo>();
+            List<DokumentInfo> wynik = new List<DokumentInfo>();
 
             // The window is the whole calendar day iloscDni days from today, from midnight
             // inclusive to the next midnight exclusive. Example: today the 10th with iloscDni 3
@@ -271,14 +270,14 @@ namespace ERPnexo
             List<Rozrachunek> listaBezWyslanychPrzypomnien = rozrachunkiManager.Dane.Wszystkie()
                 .Where(x => x.Typ == typ && x.Dokument != null && x.KwotaNierozliczona > 0 && x.Podmiot_Id.HasValue && x.Pozycje.Count > 0 && x.Pozycje.Any(p => p.TerminPlatnosci.HasValue && p.TerminPlatnosci.Value >= szukanyDzienPoczatek && p.TerminPlatnosci.Value < szukanyDzienKoniec)).ToList<Rozrachunek>();
 
-            List<int?> doZaplaTyDokIds = listaBezWyslanychPrzypomnien.Select(x => x.Dokument?.Id).ToList();
+            List<int?> doZaplatyDokIds = listaBezWyslanychPrzypomnien.Select(x => x.Dokument?.Id).ToList();
 
             ct.ThrowIfCancellationRequested();
             RaportujPostep(0, 0, "Odfiltrowywanie wysłanych już przypomnień");
             // The custom-field date is read in memory after AsEnumerable, so only the documents
             // whose ids were found above are loaded. A document counts as not reminded while the
             // field is null.
-            List<DokumentDS> listaBezWyslanychPrzypomnien2 = dokumentySprzedazyManager.Dane.Wszystkie().Where(x => doZaplaTyDokIds.Contains(x.Id)).AsEnumerable<DokumentDS>().Where(x => x.PolaWlasneAdv2?.Get<DateTime?>(NazwaPolaAdvPrzypomnien1) == null).ToList<DokumentDS>();
+            List<DokumentDS> listaBezWyslanychPrzypomnien2 = dokumentySprzedazyManager.Dane.Wszystkie().Where(x => doZaplatyDokIds.Contains(x.Id)).AsEnumerable<DokumentDS>().Where(x => x.PolaWlasneAdv2?.Get<DateTime?>(NazwaPolaAdvPrzypomnien1) == null).ToList<DokumentDS>();
             // Settlements keep their order and are trimmed to the documents that still have no
             // reminder date.
             listaBezWyslanychPrzypomnien = listaBezWyslanychPrzypomnien.Where(x => listaBezWyslanychPrzypomnien2.Any(d => d.Id == x.Dokument?.Id)).ToList<Rozrachunek>();
@@ -307,16 +306,16 @@ namespace ERPnexo
                     // The primary e-mail contact is preferred, then any e-mail contact. With no
                     // e-mail the document is logged and left out of the result instead of stopping
                     // the whole list.
-                    var einv = rozrachunek.Podmiot.Kontakty.FirstOrDefault(x => x.Rodzaj.Nazwa == "e-mail" && x.Podstawowy)?.Wartosc;
-                    if (string.IsNullOrWhiteSpace(einv))
-                        einv = rozrachunek.Podmiot.Kontakty.FirstOrDefault(x => x.Rodzaj.Nazwa == "e-mail")?.Wartosc;
+                    var email = rozrachunek.Podmiot.Kontakty.FirstOrDefault(x => x.Rodzaj.Nazwa == "e-mail" && x.Podstawowy)?.Wartosc;
+                    if (string.IsNullOrWhiteSpace(email))
+                        email = rozrachunek.Podmiot.Kontakty.FirstOrDefault(x => x.Rodzaj.Nazwa == "e-mail")?.Wartosc;
 
-                    if (einv.IsNotEmpty())
-                        d.Email = einv;
+                    if (email.IsNotEmpty())
+                        d.Email = email;
                     else
                         throw new Exception($"Brak adresu e-mail kontrahenta.");
 
-                    z.Add(d);
+                    wynik.Add(d);
                 }
                 catch (Exception ex)
                 {
@@ -324,12 +323,12 @@ namespace ERPnexo
                 }
             }
 
-            return z;
+            return wynik;
         }
 
         public List<DokumentInfo> DokumentySprzedazySpoznionyTerminPlatnosci(int minimalnaIloscDniSpoznienia, int iloscDniOdMonitu1 = 7, CancellationToken ct = default)
         {
-            List<DokumentInfo> z = new List<DokumentInfo>();
+            List<DokumentInfo> wynik = new List<DokumentInfo>();
 
             // Due date is before this ceiling, i.e. on or before today minus
             // minimalnaIloscDniSpoznienia. Example: today 10th, 3 days late gives 8th 00:00, so a
@@ -349,15 +348,15 @@ namespace ERPnexo
             List<Rozrachunek> listaBezWyslanychPrzeterminowanych = rozrachunkiManager.Dane.Wszystkie()
                 .Where(x => x.Typ == typ && x.Dokument != null && x.KwotaNierozliczona > 0 && x.Podmiot_Id.HasValue && x.Pozycje.Any(p => p.TerminPlatnosci.HasValue && p.TerminPlatnosci.Value < dataGranicznaSufit)).ToList<Rozrachunek>();
 
-            List<int?> doZaplaTyDokIds = listaBezWyslanychPrzeterminowanych.Select(x => x.Dokument?.Id).ToList();
+            List<int?> doZaplatyDokIds = listaBezWyslanychPrzeterminowanych.Select(x => x.Dokument?.Id).ToList();
 
             ct.ThrowIfCancellationRequested();
             RaportujPostep(0, 0, "Odfiltrowywanie wysłanych już monitów");
-            List<DokumentDS> listaBezWyslanychMonitow1 = dokumentySprzedazyManager.Dane.Wszystkie().Where(x => doZaplaTyDokIds.Contains(x.Id)).AsEnumerable<DokumentDS>().Where(x => x.PolaWlasneAdv2?.Get<DateTime?>(NazwaPolaAdvMonit1) == null).ToList<DokumentDS>();
+            List<DokumentDS> listaBezWyslanychMonitow1 = dokumentySprzedazyManager.Dane.Wszystkie().Where(x => doZaplatyDokIds.Contains(x.Id)).AsEnumerable<DokumentDS>().Where(x => x.PolaWlasneAdv2?.Get<DateTime?>(NazwaPolaAdvMonit1) == null).ToList<DokumentDS>();
 
             ct.ThrowIfCancellationRequested();
             // szukanie dokumentow ktore maja wslany monit 1 i spelniaja warunki do wysłania monitu 2
-            List<DokumentDS> listaBezWyslanychMonitow2 = dokumentySprzedazyManager.Dane.Wszystkie().Where(x => doZaplaTyDokIds.Contains(x.Id)).AsEnumerable<DokumentDS>().Where(x => x.PolaWlasneAdv2?.Get<DateTime?>(NazwaPolaAdvMonit2) == null
+            List<DokumentDS> listaBezWyslanychMonitow2 = dokumentySprzedazyManager.Dane.Wszystkie().Where(x => doZaplatyDokIds.Contains(x.Id)).AsEnumerable<DokumentDS>().Where(x => x.PolaWlasneAdv2?.Get<DateTime?>(NazwaPolaAdvMonit2) == null
                 &&
                 (x.PolaWlasneAdv2?.Get<DateTime?>(NazwaPolaAdvMonit1)).HasValue && x.PolaWlasneAdv2?.Get<DateTime?>(NazwaPolaAdvMonit1) < dataGranicznaMonit1).ToList<DokumentDS>();
 
@@ -389,18 +388,18 @@ namespace ERPnexo
 
                     // Order of preference is the collection contact, then the primary e-mail, then
                     // any e-mail. A blank value counts as missing.
-                    var einv = rozrachunek.Podmiot.KontaktEmailDoWysylkiWindykacji?.Wartosc;
-                    if (string.IsNullOrWhiteSpace(einv))
-                        einv = rozrachunek.Podmiot.Kontakty.FirstOrDefault(x => x.Rodzaj.Nazwa == "e-mail" && x.Podstawowy)?.Wartosc;
-                    if (string.IsNullOrWhiteSpace(einv))
-                        einv = rozrachunek.Podmiot.Kontakty.FirstOrDefault(x => x.Rodzaj.Nazwa == "e-mail")?.Wartosc;
+                    var email = rozrachunek.Podmiot.KontaktEmailDoWysylkiWindykacji?.Wartosc;
+                    if (string.IsNullOrWhiteSpace(email))
+                        email = rozrachunek.Podmiot.Kontakty.FirstOrDefault(x => x.Rodzaj.Nazwa == "e-mail" && x.Podstawowy)?.Wartosc;
+                    if (string.IsNullOrWhiteSpace(email))
+                        email = rozrachunek.Podmiot.Kontakty.FirstOrDefault(x => x.Rodzaj.Nazwa == "e-mail")?.Wartosc;
 
-                    if (string.IsNullOrWhiteSpace(einv))
+                    if (string.IsNullOrWhiteSpace(email))
                         throw new Exception($"Brak adresu e-mail kontrahenta.");
                     else
-                        d.Email = einv;
+                        d.Email = email;
 
-                    z.Add(d);
+                    wynik.Add(d);
                 }
                 catch (Exception ex)
                 {
@@ -412,7 +411,7 @@ namespace ERPnexo
                 }
             }
 
-            return z;
+            return wynik;
         }
 
         public bool Ustaw_WyslanoPoleWlasneAdv(int dokId, string nazwaPolaAdvDlaDS)

@@ -13,19 +13,19 @@ namespace ERPnexo
         {
             // A separator at position 0 counts as not found, so text starting with the separator
             // gives an empty string, the same as when it is absent.
-            int pozDog = str.IndexOf(separator);
-            if (pozDog > 0)
-                return str.Substring(0, pozDog);
+            int pozSeparatora = str.IndexOf(separator);
+            if (pozSeparatora > 0)
+                return str.Substring(0, pozSeparatora);
             return "";
         }
 
         public static string PobierzNazwePoSeparatorze(string str, string separator)
         {
-            int pozDog = str.IndexOf(separator);
+            int pozSeparatora = str.IndexOf(separator);
             // The result starts one character after the separator's start, whatever the
             // separator's length.
-            if (pozDog > 0 && pozDog + 1 <= str.Length)
-                return str.Substring(pozDog + 1);
+            if (pozSeparatora > 0 && pozSeparatora + 1 <= str.Length)
+                return str.Substring(pozSeparatora + 1);
             return "";
         }
 

@@ -60,7 +60,7 @@ namespace ERPnexo
         }
     }
 
-    public static class Excpetions
+    public static class Exceptions
     {
         /// <summary>
         /// Wyjątek informujący o nieuruchomionej sferze
@@ -232,14 +232,14 @@ namespace ERPnexo
         /// Aktualizacja istniejącego podmiotu danymi z pliku .VCF
         /// </summary>
         /// <param name="preKontrahent">Wyciągnięty Kontrahent z pliku</param>
-        /// <param name="encjaPodmitu">Podmiot (można pobrać go z "ZnajdzkOntrahenta/DodajPodmiot")</param>
+        /// <param name="encjaPodmiotu">Podmiot (można pobrać go z "ZnajdzKontrahenta/DodajPodmiot")</param>
         /// <returns>Podmiot</returns>
         /// <exception cref="Exception"></exception>
-        public Podmiot AktualizujPodmiot(Orders.DaneFV preKontrahent, Podmiot encjaPodmitu)
+        public Podmiot AktualizujPodmiot(Orders.DaneFV preKontrahent, Podmiot encjaPodmiotu)
         {
             // Znajdz gives an editable object for the passed entity. It must be disposed whatever
             // happens, which is why both the success path and the catch dispose it.
-            var podmiot = podmiotyManager.Znajdz(encjaPodmitu);
+            var podmiot = podmiotyManager.Znajdz(encjaPodmiotu);
             try
             {
                 WczytajDaneKontrahenta(preKontrahent, podmiot.Dane);
@@ -403,9 +403,9 @@ namespace ERPnexo
         /// </summary>
         public string CzyscNip(string nip)
         {
-            var tmp = new System.Text.RegularExpressions.Regex("[a-zA-Z]");
+            var litery = new System.Text.RegularExpressions.Regex("[a-zA-Z]");
             string __returnNIP = nip.Trim().Replace("-", "").Replace(" ", "");
-            return tmp.Replace(__returnNIP, "");
+            return litery.Replace(__returnNIP, "");
         }
     }
 
@@ -513,7 +513,7 @@ namespace ERPnexo
 
             }
             else
-                throw Excpetions.BrakSfery;
+                throw Exceptions.BrakSfery;
         }
 
         public void ZakonczSfere()
@@ -655,11 +655,11 @@ namespace ERPnexo
             {
                 // The symbol must match exactly. If no warehouse matches, the selection is cleared
                 // and false is returned, so an earlier warehouse is never left selected.
-                Magazyn? __magazyny = Sfera.PodajObiektTypu<IMagazyny>().Dane.Wszystkie().FirstOrDefault(m => m.Symbol == symbolMagazynu);
+                Magazyn? __magazyn = Sfera.PodajObiektTypu<IMagazyny>().Dane.Wszystkie().FirstOrDefault(m => m.Symbol == symbolMagazynu);
 
-                if (__magazyny != null)
+                if (__magazyn != null)
                 {
-                    Ustawienia.WybranyMagazyn = __magazyny;
+                    Ustawienia.WybranyMagazyn = __magazyn;
                     return true;
                 }
                 else
@@ -682,7 +682,7 @@ namespace ERPnexo
         /// </summary>
         /// <param name="nazwaPolaAdv">Nazwa pola adv do sprawdzenia</param>
         /// <returns>True jeżeli ma pole o takiej nazwie, false jeżeli nie</returns>
-        public bool CzyFSMaPvAdv(string nazwaPolaAdv)
+        public bool CzyFSMaPwAdv(string nazwaPolaAdv)
         {
             // Checks for the custom field on DokumentDS. Call only after ZalogujOperatoraSfery,
             // because that method sets the manager.

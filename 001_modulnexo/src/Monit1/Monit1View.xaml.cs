@@ -125,7 +125,7 @@ namespace modul_nexo.Monit1
                     // The warning banner appears whenever the field cannot be confirmed: when the
                     // check says it is missing, when the check throws, or when nexo is not
                     // running.
-                    bool isValid = UstawieniaGlobalne.NexoHelper.CzyFSMaPvAdv("AIT_MP_Monit1");
+                    bool isValid = UstawieniaGlobalne.NexoHelper.CzyFSMaPwAdv("AIT_MP_Monit1");
                     borderPwAdvInfo.Visibility = isValid ? Visibility.Collapsed : Visibility.Visible;
                 }
                 catch { borderPwAdvInfo.Visibility = Visibility.Visible; }

@@ -130,7 +130,7 @@ namespace modul_nexo.PaymentReminders
                 {
                     // Any failure while checking the field shows the warning, so the banner is
                     // hidden only when the check clearly returns true.
-                    bool istnieje = UstawieniaGlobalne.NexoHelper.CzyFSMaPvAdv(NAZWA_POLA_ADV);
+                    bool istnieje = UstawieniaGlobalne.NexoHelper.CzyFSMaPwAdv(NAZWA_POLA_ADV);
                     borderPwAdvInfo.Visibility = istnieje ? Visibility.Collapsed : Visibility.Visible;
                 }
                 catch

@@ -3,7 +3,7 @@ namespace ERPnexo
     /// <summary>
     /// Older, shorter variant of the goods matching modes, distinct from ERozpoznajTowaryWg.
     /// </summary>
-    public enum ERozpozaj_TowaryWg
+    public enum ERozpoznaj_TowaryWg
     {
         Symbol,
         Nazwa,
