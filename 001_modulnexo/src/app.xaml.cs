@@ -26,11 +26,11 @@ namespace modul_nexo
                 {
                     try
                     {
-                        System.Diagnostics.Process proct = System.Diagnostics.Process.GetProcessById(idProcesu);
+                        System.Diagnostics.Process proces = System.Diagnostics.Process.GetProcessById(idProcesu);
                         // Gives the process passed after "dostosuj" up to 5 seconds to exit, then
                         // kills it. Any failure, such as an id of a process that is already gone,
                         // is ignored and startup continues.
-                        if (!proct.WaitForExit(5000)) { proct.Kill(); proct.WaitForExit(); }
+                        if (!proces.WaitForExit(5000)) { proces.Kill(); proces.WaitForExit(); }
                     }
                     catch (Exception) { }
                 }

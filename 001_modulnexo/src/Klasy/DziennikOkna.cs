@@ -54,7 +54,7 @@ public sealed class DziennikOkna
         // plus 20 queued gives 2010, so only those 20 remain.
         if (_lista.Items.Count+paczka.Count>LimitPozycji) { _lista.Items.Clear(); }
 
-        ListBoxItem? ostatnya=null;
+        ListBoxItem? ostatni=null;
         foreach ((string wstawka,bool blad) in paczka)
         {
             // Błędy pogrubione na czerwono.
@@ -64,10 +64,10 @@ public sealed class DziennikOkna
                 Foreground = blad ? Brushes.Red : Brushes.Black,
                 FontWeight = blad ? FontWeights.Bold : FontWeights.Normal,
             };
-            ostatnya = element;
+            ostatni = element;
             _lista.Items.Add(element);
         }
-        // The batch is never empty here, so ostatnya is always set.
-        _lista.ScrollIntoView(ostatnya!);
+        // The batch is never empty here, so ostatni is always set.
+        _lista.ScrollIntoView(ostatni!);
     }
 }

@@ -197,10 +197,8 @@ namespace modul_nexo.Serwis
                                                        System.Threading.CancellationToken ct = default)
         {
             // Tryb piątkowy — czy dziś jest piątek (gdy tryb wyłączony, zawsze false).
-            bool piatek = false;
-
             // Piątek ⇒ weekend: wybrany dzień oraz dwa kolejne.
-            piatek = trybPiatkowy && DateTime.Now.DayOfWeek == DayOfWeek.Friday;
+            bool piatek = trybPiatkowy && DateTime.Now.DayOfWeek == DayOfWeek.Friday;
             // Example: dniPrzedTerminem 3, zalegle true, Friday. This yields days 1..5, each
             // queried on its own.
             var dni = DniPrzypomnien(dniPrzedTerminem, zalegle, piatek);
@@ -533,7 +531,7 @@ namespace modul_nexo.Serwis
             int timeoutyPodRzad = 0;
             _log.Loguj($"Rozpoczęto wysyłkę ({p.NazwaAkcji}) dla {suma} dokumentów.", ERodzajInfo.Naglowek);
 
-            foreach (var si in dokumenty)
+            foreach (var dok in dokumenty)
             {
                 // Cancellation is honoured only between documents, so a document already being
                 // sent and marked finishes first.
@@ -541,16 +539,16 @@ namespace modul_nexo.Serwis
                 idx++;
                 try
                 {
-                    if (string.IsNullOrWhiteSpace(si.Email))
+                    if (string.IsNullOrWhiteSpace(dok.Email))
                     {
-                        Raport(postep, idx, suma, "Wysyłanie", si, "Brak Email", false, domkniety: true);
-                        _log.Loguj($"Pominięto {si.Numer} — brak adresu e-mail.", ERodzajInfo.Ostrzezenie);
+                        Raport(postep, idx, suma, "Wysyłanie", dok, "Brak Email", false, domkniety: true);
+                        _log.Loguj($"Pominięto {dok.Numer} — brak adresu e-mail.", ERodzajInfo.Ostrzezenie);
                         wynik.Pominiete++; continue;
                     }
-                    if (wyjatki.Contains(si.Email.Trim().ToLowerInvariant()))
+                    if (wyjatki.Contains(dok.Email.Trim().ToLowerInvariant()))
                     {
-                        Raport(postep, idx, suma, "Wysyłanie", si, "Pominięto (Wyjątek)", false, domkniety: true);
-                        _log.Loguj($"Pominięto {si.Numer} — adres {si.Email} jest na liście wyjątków.", ERodzajInfo.Ostrzezenie);
+                        Raport(postep, idx, suma, "Wysyłanie", dok, "Pominięto (Wyjątek)", false, domkniety: true);
+                        _log.Loguj($"Pominięto {dok.Numer} — adres {dok.Email} jest na liście wyjątków.", ERodzajInfo.Ostrzezenie);
                         wynik.Pominiete++; continue;
                     }
                     if (UstawieniaGlobalne.Demo)
@@ -559,30 +557,30 @@ namespace modul_nexo.Serwis
                         // names the exhausted global limit when both apply.
                         if (LicznikWysylekDemo.OsiagnietoLimitGlobalny())
                         {
-                            Raport(postep, idx, suma, "Demo", si, "DEMO — limit wyczerpany", false, domkniety: true);
+                            Raport(postep, idx, suma, "Demo", dok, "DEMO — limit wyczerpany", false, domkniety: true);
                             var sciana = UstawieniaGlobalne.PowodDemo == EPowodDemo.BladPobrania
                                 ? "Uwaga: przyczyną trybu demo jest błąd pobrania licencji — sprawdź status licencji."
                                 : "Zakup licencję, aby wysyłać dalej.";
                             _log.Loguj($"Wersja DEMO — osiągnięto globalny limit 20 wysyłek. " +
-                                       $"{si.Numer} NIE wysłany. {sciana}", ERodzajInfo.Ostrzezenie);
+                                       $"{dok.Numer} NIE wysłany. {sciana}", ERodzajInfo.Ostrzezenie);
                             wynik.Pominiete++; continue;
                         }
                         if (LicznikWysylekDemo.OsiagnietoLimitUruchomienia())
                         {
-                            Raport(postep, idx, suma, "Demo", si, "DEMO — limit na uruchomienie", false, domkniety: true);
+                            Raport(postep, idx, suma, "Demo", dok, "DEMO — limit na uruchomienie", false, domkniety: true);
                             _log.Loguj($"Wersja DEMO — w jednym uruchomieniu wysyłane są maks. 2 wiadomości. " +
-                                       $"{si.Numer}: byłoby wysłane do {si.Email}, ale to wersja demo (nie wysłano).", ERodzajInfo.Ostrzezenie);
+                                       $"{dok.Numer}: byłoby wysłane do {dok.Email}, ale to wersja demo (nie wysłano).", ERodzajInfo.Ostrzezenie);
                             wynik.Pominiete++; continue;
                         }
                     }
 
                     // PDF
-                    Raport(postep, idx, suma, "Generowanie PDF", si, "Generowanie PDF...", false, domkniety: false);
-                    _log.Loguj($"Przetwarzanie ({p.NazwaAkcji}): {si.Numer}...", ERodzajInfo.Zwykly);
+                    Raport(postep, idx, suma, "Generowanie PDF", dok, "Generowanie PDF...", false, domkniety: false);
+                    _log.Loguj($"Przetwarzanie ({p.NazwaAkcji}): {dok.Numer}...", ERodzajInfo.Zwykly);
                     string plikPdf = ""; string bladPdf = null;
                     try
                     {
-                        plikPdf = _nexo.Dokumenty.GenerujPdf(si.Id, katalogPdf, _profil.WzorzecWydruku, _profil.WzorzecWydrukuZRabatem);
+                        plikPdf = _nexo.Dokumenty.GenerujPdf(dok.Id, katalogPdf, _profil.WzorzecWydruku, _profil.WzorzecWydrukuZRabatem);
                         // The generator may return a path without producing the file, so existence
                         // is checked as well as the returned value.
                         if (string.IsNullOrWhiteSpace(plikPdf) || !File.Exists(plikPdf))
@@ -594,25 +592,25 @@ namespace modul_nexo.Serwis
                     // the next run and does not affect the timeout count.
                     if (bladPdf != null)
                     {
-                        Raport(postep, idx, suma, "Błąd", si, "Błąd PDF: " + bladPdf, false, domkniety: true);
-                        _log.Loguj($"BŁĄD: {si.Numer} — nie udało się przygotować PDF: {bladPdf}. Wiadomość NIE została wysłana, " +
+                        Raport(postep, idx, suma, "Błąd", dok, "Błąd PDF: " + bladPdf, false, domkniety: true);
+                        _log.Loguj($"BŁĄD: {dok.Numer} — nie udało się przygotować PDF: {bladPdf}. Wiadomość NIE została wysłana, " +
                                    "bo wezwanie bez faktury nie ma sensu. Dokument nie został oznaczony w nexo — pójdzie przy następnym " +
                                    "uruchomieniu, gdy przyczyna zniknie.", ERodzajInfo.Blad);
                         wynik.Bledy++;
                         continue;
                     }
 
-                    Raport(postep, idx, suma, "Wysyłanie", si, "Wysyłanie...", false, domkniety: false);
+                    Raport(postep, idx, suma, "Wysyłanie", dok, "Wysyłanie...", false, domkniety: false);
 
-                    string temat = PodstawZnaczniki(p.SzablonTemat, si);
-                    string tresc = PodstawZnaczniki(p.SzablonTresc, si);
-                    string adres = si.Email;
+                    string temat = PodstawZnaczniki(p.SzablonTemat, dok);
+                    string tresc = PodstawZnaczniki(p.SzablonTresc, dok);
+                    string adres = dok.Email;
                     // Sending happens before marking in nexo. If the send fails, the document
                     // stays unmarked and returns next time instead of being lost.
                     modul_nexo.Klasy.EmailHelper.WyslijWiadomoscZZalacznikiem(_profil, adres, temat, tresc, plikPdf, true, true);
                     timeoutyPodRzad = 0; // serwer odpowiada — watchdog od nowa
-                    Raport(postep, idx, suma, "Wysłano", si, "Wysłano", true, domkniety: true);
-                    _log.Loguj($"Wysłano ({p.NazwaAkcji}) do: {adres} — {si.Numer}.", ERodzajInfo.Sukces);
+                    Raport(postep, idx, suma, "Wysłano", dok, "Wysłano", true, domkniety: true);
+                    _log.Loguj($"Wysłano ({p.NazwaAkcji}) do: {adres} — {dok.Numer}.", ERodzajInfo.Sukces);
                     wynik.Sukcesy++;
                     // The demo counter grows only after a message actually went out.
                     if (UstawieniaGlobalne.Demo)
@@ -623,15 +621,15 @@ namespace modul_nexo.Serwis
                         // A marker failure does not undo the send. The document stays a success,
                         // increments BledyZnacznika, and will be sent again next run unless it is
                         // marked by hand.
-                        string adv = p.WybierzPoleAdv(si);
-                        _nexo.Dokumenty.Ustaw_WyslanoPoleWlasneAdv(si.Id, adv);
-                        _log.Loguj($"Oznaczono wysyłkę w nexo (pole {adv}) dla {si.Numer}.", ERodzajInfo.Zwykly);
+                        string adv = p.WybierzPoleAdv(dok);
+                        _nexo.Dokumenty.Ustaw_WyslanoPoleWlasneAdv(dok.Id, adv);
+                        _log.Loguj($"Oznaczono wysyłkę w nexo (pole {adv}) dla {dok.Numer}.", ERodzajInfo.Zwykly);
                     }
                     catch (System.Exception exAdv)
                     {
-                        Raport(postep, idx, suma, "Wysłano", si, "Wysłano (uwaga: brak znacznika w nexo)", true, domkniety: true);
+                        Raport(postep, idx, suma, "Wysłano", dok, "Wysłano (uwaga: brak znacznika w nexo)", true, domkniety: true);
                         wynik.BledyZnacznika++;
-                        _log.Loguj($"BŁĄD: {si.Numer} — e-mail wysłany, ale nie udało się zapisać znacznika wysyłki w nexo: " +
+                        _log.Loguj($"BŁĄD: {dok.Numer} — e-mail wysłany, ale nie udało się zapisać znacznika wysyłki w nexo: " +
                                    $"{OpisWyjatku.WJednejLinii(exAdv)}. Dokument wróci na listę przy następnym pobraniu i wiadomość pójdzie DRUGI RAZ, " +
                                    "jeśli nie oznaczysz go ręcznie w nexo.", ERodzajInfo.Blad);
                     }
@@ -640,8 +638,8 @@ namespace modul_nexo.Serwis
                 {
                     // Błąd TEGO dokumentu (serwer nie odpowiada) — do watchdoga.
                     timeoutyPodRzad++;
-                    Raport(postep, idx, suma, "Błąd", si, "Błąd: " + tex.Message, false, domkniety: true);
-                    _log.Loguj($"BŁĄD przy {si.Numer}: {OpisWyjatku.WJednejLinii(tex)} — timeout {timeoutyPodRzad} z {LIMIT_TIMEOUTOW_SMTP} pod rząd.",
+                    Raport(postep, idx, suma, "Błąd", dok, "Błąd: " + tex.Message, false, domkniety: true);
+                    _log.Loguj($"BŁĄD przy {dok.Numer}: {OpisWyjatku.WJednejLinii(tex)} — timeout {timeoutyPodRzad} z {LIMIT_TIMEOUTOW_SMTP} pod rząd.",
                                ERodzajInfo.Blad);
                     wynik.Bledy++;
 
@@ -659,8 +657,8 @@ namespace modul_nexo.Serwis
                     // A non-timeout error shows the server responded, so the watchdog count
                     // restarts.
                     timeoutyPodRzad = 0;
-                    Raport(postep, idx, suma, "Błąd", si, "Błąd: " + ex.Message, false, domkniety: true);
-                    _log.Loguj("BŁĄD przy " + si.Numer + ": " + OpisWyjatku.WJednejLinii(ex), ERodzajInfo.Blad);
+                    Raport(postep, idx, suma, "Błąd", dok, "Błąd: " + ex.Message, false, domkniety: true);
+                    _log.Loguj("BŁĄD przy " + dok.Numer + ": " + OpisWyjatku.WJednejLinii(ex), ERodzajInfo.Blad);
                     wynik.Bledy++;
                 }
             }
