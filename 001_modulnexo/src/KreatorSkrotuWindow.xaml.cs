@@ -152,7 +152,7 @@ namespace modul_nexo
             var item = comboAkcja.SelectedItem as ComboBoxItem;
             // If nothing is selected or an item has no Tag, this falls back to "przypomnienia",
             // the first item.
-            return item?.Tag?.ToString() ?? "przypomnienia";
+            return item?.Tag?.ToString() ?? Serwis.TrybWsadowy.AKCJA_PRZYPOMNIENIA;
         }
 
         private void UpdateCommand()
@@ -390,11 +390,11 @@ namespace modul_nexo
         {
             switch (akcja)
             {
-                case "monit1":
+                case Serwis.TrybWsadowy.AKCJA_MONIT1:
                     return "Monit 1";
-                case "monit2":
+                case Serwis.TrybWsadowy.AKCJA_MONIT2:
                     return "Monit 2";
-                case "przypomnienia":
+                case Serwis.TrybWsadowy.AKCJA_PRZYPOMNIENIA:
                     return "Przypomnienia";
                 default:
                     return "(nie rozpoznano)";
@@ -405,9 +405,9 @@ namespace modul_nexo
         {
             switch (WybranaAkcja())
             {
-                case "monit1":
+                case Serwis.TrybWsadowy.AKCJA_MONIT1:
                     return "Monit 1";
-                case "monit2":
+                case Serwis.TrybWsadowy.AKCJA_MONIT2:
                     return "Monit 2";
                 default:
                     return "Przypomnienia";

@@ -115,7 +115,7 @@ namespace modul_nexo
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
 
             // Stays 2 if the constructor or the run throws, so the process still exits with 2.
-            int kod = 2;
+            int kod = TrybWsadowy.KOD_BLAD_KRYTYCZNY;
             try
             {
                 var wsad = new TrybWsadowy(argsDict);

@@ -107,7 +107,7 @@ namespace modul_nexo.Monit1
         private ILog BudujLogger()
         {
             var plik = new modul_nexo.Serwis.PlikLog(UstawieniaGlobalne.SciezkaLogow, "monit1");
-            // Only the Blad kind is shown in red and bold; every other kind, Nfo included, is
+            // Only the Blad kind is shown in red and bold; every other kind, Zwykly included, is
             // shown as a plain line.
             var loggerWindow = new AkcjaLog((msg, rodzaj) => DodajLog(msg, rodzaj == ERPnexo.ERodzajInfo.Blad));
             return new ZlozonyLog(new ILog[] { plik, loggerWindow });
@@ -117,7 +117,7 @@ namespace modul_nexo.Monit1
         {
             WczytajUkladKolumn();
 
-            runPoleAdv.Text = " AIT_MP_Monit1 ";
+            runPoleAdv.Text = $" {DokHelper.NazwaPolaAdvMonit1} ";
             if (UstawieniaGlobalne.NexoUruchomione && UstawieniaGlobalne.NexoHelper != null)
             {
                 try
@@ -125,7 +125,7 @@ namespace modul_nexo.Monit1
                     // The warning banner appears whenever the field cannot be confirmed: when the
                     // check says it is missing, when the check throws, or when nexo is not
                     // running.
-                    bool isValid = UstawieniaGlobalne.NexoHelper.CzyFSMaPwAdv("AIT_MP_Monit1");
+                    bool isValid = UstawieniaGlobalne.NexoHelper.CzyFSMaPwAdv(DokHelper.NazwaPolaAdvMonit1);
                     borderPwAdvInfo.Visibility = isValid ? Visibility.Collapsed : Visibility.Visible;
                 }
                 catch { borderPwAdvInfo.Visibility = Visibility.Visible; }
@@ -202,7 +202,7 @@ namespace modul_nexo.Monit1
 
         private void LinkKopiujPoleAdv_Click(object sender, RoutedEventArgs e)
         {
-            FunkcjeUI.KopiujNazwePola("AIT_MP_Monit1", linkKopiujPoleAdv);
+            FunkcjeUI.KopiujNazwePola(DokHelper.NazwaPolaAdvMonit1, linkKopiujPoleAdv);
         }
 
         private void lbLogi_KeyDown(object sender, KeyEventArgs e)
@@ -527,9 +527,7 @@ namespace modul_nexo.Monit1
                 if (wynik.PrzerwanoWatchdogSmtp)
                 {
                     txtStatus.Text = $"Przerwano — serwer SMTP nie odpowiada. Wysłano: {wynik.Sukcesy}, Błędy: {wynik.Bledy}";
-                    // The {10} inside the message is fixed text. It is not read from the service,
-                    // so it has to be kept in step with the watchdog limit by hand.
-                    log.Loguj($"Przerwano wysyłkę — serwer poczty nie odpowiedział {10} razy pod rząd. " +
+                    log.Loguj($"Przerwano wysyłkę — serwer poczty nie odpowiedział {WysylkaSerwis.LIMIT_TIMEOUTOW_SMTP} razy pod rząd. " +
                               $"Zdążyło wyjść: {wynik.Sukcesy}.", ERPnexo.ERodzajInfo.Blad);
                     log.Loguj("Pozostałe dokumenty NIE zostały oznaczone w nexo, więc pójdą przy następnym uruchomieniu — nic nie przepadło.",
                               ERPnexo.ERodzajInfo.Blad);

@@ -199,7 +199,7 @@ namespace modul_nexo.PaymentReminders
         private void MenuWyczysc_Click(object sender, RoutedEventArgs e) { lbLogi.Items.Clear(); }
         private void LinkKatalogLogow_Click(object sender, RoutedEventArgs e) { UstawieniaGlobalne.OtworzKatalogLogow(); }
 
-        private const string NAZWA_POLA_ADV = "AIT_MP_Przypomnienie1";
+        private const string NAZWA_POLA_ADV = DokHelper.NazwaPolaAdvPrzypomnien1;
 
         private void LinkKopiujPoleAdv_Click(object sender, RoutedEventArgs e)
         {
@@ -561,7 +561,7 @@ namespace modul_nexo.PaymentReminders
                 {
                     txtStatus.Text = $"Przerwano — serwer SMTP nie odpowiada. Wysłano: {wynik.Sukcesy}, Błędy: {wynik.Bledy}";
                     log.Loguj(
-                        "Przerwano wysyłkę — serwer poczty nie odpowiedział 10 razy pod rząd. " +
+                        $"Przerwano wysyłkę — serwer poczty nie odpowiedział {WysylkaSerwis.LIMIT_TIMEOUTOW_SMTP} razy pod rząd. " +
                         $"Zdążyło wyjść: {wynik.Sukcesy}.",
                         ERodzajInfo.Blad);
                     log.Loguj(

@@ -12,7 +12,7 @@ namespace modul_nexo.Serwis
     [SupportedOSPlatform("windows10.0.17763.0")]
     public static class PolaczenieNexo
     {
-        const int MINIMALNY_ROK_NEXO = 62;
+        public const int MINIMALNY_ROK_NEXO = 62;
 
         /// <summary>
         /// Uruchamia Sferę i loguje operatora. Rzuca <see cref="Exception"/> z opisem błędu

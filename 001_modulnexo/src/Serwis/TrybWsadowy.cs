@@ -451,7 +451,7 @@ namespace modul_nexo.Serwis
                 throw new BladKrytycznyWsadu($"Podmiot „{_profil.SQL_Database}” ma nexo w wersji {wersja}. " +
                     PolaczenieNexo.PowodWersjaPonizejMinimalnej + " Sfera nie została uruchomiona, nic nie wysłano.");
             }
-            else _log.Loguj($"Wersja nexo podmiotu „{_profil.SQL_Database}”: {wersja} (wymagana od 62).", ERodzajInfo.Zwykly);
+            else _log.Loguj($"Wersja nexo podmiotu „{_profil.SQL_Database}”: {wersja} (wymagana od {PolaczenieNexo.MINIMALNY_ROK_NEXO}).", ERodzajInfo.Zwykly);
 
             ZalogujStanDostosowania(wersja);
         }

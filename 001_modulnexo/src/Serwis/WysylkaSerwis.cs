@@ -132,8 +132,8 @@ namespace modul_nexo.Serwis
             Wyjatki = _profil.Reminders_Exceptions,
             KatalogPdf = _profil.Email_KatalogPdfMonity,
             NazwaAkcji = "przypomnienie",
-            KluczAkcji = "przypomnienia",
-            WybierzPoleAdv = d => "AIT_MP_Przypomnienie1"
+            KluczAkcji = TrybWsadowy.AKCJA_PRZYPOMNIENIA,
+            WybierzPoleAdv = d => DokHelper.NazwaPolaAdvPrzypomnien1
         };
 
         /// <summary>Parametry wysyłki monitu 1.</summary>
@@ -144,8 +144,8 @@ namespace modul_nexo.Serwis
             Wyjatki = _profil.Monit1_Exceptions,
             KatalogPdf = _profil.Email_KatalogPdfMonity,
             NazwaAkcji = "wezwanie (monit 1)",
-            KluczAkcji = "monit1",
-            WybierzPoleAdv = d => "AIT_MP_Monit1"
+            KluczAkcji = TrybWsadowy.AKCJA_MONIT1,
+            WybierzPoleAdv = d => DokHelper.NazwaPolaAdvMonit1
         };
 
         /// <summary>Parametry wysyłki monitu 2.</summary>
@@ -156,8 +156,8 @@ namespace modul_nexo.Serwis
             Wyjatki = _profil.Monit2_Exceptions,
             KatalogPdf = _profil.Email_KatalogPdfMonity,
             NazwaAkcji = "wezwanie (monit 2)",
-            KluczAkcji = "monit2",
-            WybierzPoleAdv = d => "AIT_MP_Monit2"
+            KluczAkcji = TrybWsadowy.AKCJA_MONIT2,
+            WybierzPoleAdv = d => DokHelper.NazwaPolaAdvMonit2
         };
 
         /// <summary>

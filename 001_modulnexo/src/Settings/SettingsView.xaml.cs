@@ -207,7 +207,7 @@ namespace modul_nexo.Settings
         private void WypelnijWzorce(Profil ust)
         {
             // This stays the fallback when nexo is not running or the fetch throws.
-            var wzorce = new System.Collections.Generic.List<string> { "Domyślny" };
+            var wzorce = new System.Collections.Generic.List<string> { ERPnexo.DokHelper.WzorzecDomyslny };
             string uwaga = null;
 
             if (UstawieniaGlobalne.NexoUruchomione && UstawieniaGlobalne.NexoHelper != null)
@@ -234,7 +234,7 @@ namespace modul_nexo.Settings
         {
             // A blank saved value is shown as "Domyślny", so saving stores "Domyślny" instead of
             // blank.
-            if (string.IsNullOrWhiteSpace(zapisany)) zapisany = "Domyślny";
+            if (string.IsNullOrWhiteSpace(zapisany)) zapisany = ERPnexo.DokHelper.WzorzecDomyslny;
 
             // Each combo gets its own copy, so a value appended for one does not appear in the
             // other. Contains is case-sensitive: "faktura" is added next to "Faktura".
